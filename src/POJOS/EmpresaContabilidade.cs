@@ -1,0 +1,7 @@
+namespace POJOS
+{
+    public class EmpresaContabilidade
+    {
+        public string cnpj_empresa_contabilidade { get; set; }
+    }
+}

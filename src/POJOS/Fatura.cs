@@ -1,0 +1,8 @@
+namespace POJOS
+{
+    public class Fatura
+    {
+        public int Parcelas { get; set; }
+        public decimal valor_nota { get; set; }
+    }
+}

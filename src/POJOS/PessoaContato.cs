@@ -1,0 +1,7 @@
+namespace POJOS
+{
+    public class PessoaContato
+    {
+        public string telefone_celular { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace POJOS
+{
+    public class PessoaDocumento
+    {
+        public string cpfCnpj { get; set; }
+        public string ie { get; set; }
+    }
+}

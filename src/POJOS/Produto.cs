@@ -1,0 +1,7 @@
+namespace POJOS
+{
+    public class Produto
+    {
+        public string codigo_anp { get; set; }
+    }
+}
