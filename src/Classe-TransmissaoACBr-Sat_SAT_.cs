@@ -4,7 +4,6 @@ namespace ACBrConfig
 
   public partial class TransmissaoACBr
     {
-        ACBrLib.Sat.ACBrSat SAT;
 
         private string RetornaMensagemSATPorCodigo(int pCodigo)
         {
