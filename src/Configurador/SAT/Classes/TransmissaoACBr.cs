@@ -52,7 +52,7 @@ namespace ACBrConfig
                     }
                     _vendaIni[strProduto]["Codigo"] = rmItens.produto_id.ToString();
                     _vendaIni[strProduto]["cEAN"] = cEAN;
-                    _vendaIni[strProduto]["CEST ="] = rmItens.Cest;
+                    _vendaIni[strProduto]["CEST"] = rmItens.Cest;
                     _vendaIni[strProduto]["Descricao"] = rmItens.NomeProduto;
                     _vendaIni[strProduto]["NCM"] = rmItens.Ncm;
                     _vendaIni[strProduto]["Unidade"] = rmItens.Unidade;

@@ -219,7 +219,7 @@ namespace ACBrConfig
             }
             finally
             {
-                if (!InstaciaPublica)
+                if (!InstaciaPublica && NFe != null)
                 {
                     NFe.Dispose();
                     NFe = null;
@@ -488,7 +488,7 @@ namespace ACBrConfig
             _vendaIni["Emitente"]["xBairro"] = UteisForms.removeCaracteresEspeciais(UteisEmpresa.Bairro);
             _vendaIni["Emitente"]["cMun"] = UteisEmpresa.CodIbge;
             _vendaIni["Emitente"]["xMun"] = UteisForms.removeCaracteresEspeciais(UteisEmpresa.Cidade);
-            _vendaIni["eEmitentemit"]["CEP"] = UteisEmpresa.Cep;
+            _vendaIni["Emitente"]["CEP"] = UteisEmpresa.Cep;
             _vendaIni["Emitente"]["UF"] = UteisEmpresa.Estado;
             _vendaIni["Emitente"]["fone"] = UteisEmpresa.Telefone;
             _vendaIni["Emitente"]["cPais"] = "1058";
