@@ -4,7 +4,7 @@
 //   [Emitidos]   <44-digit key>=<sale file>            [Cancelados]  <44-digit key of the sale>=<cancellation file>
 // Its settings come from the configuration file, session SAT, all optional: NumeroSerie (else the stored one, else
 // 900000001), CNPJEmitente (else the first emitter it sells for, stored then: its activation), UF (IBGE code or
-// letters, else 35).
+// letters, else the DFe session's UF, else 35).
 // Codes answered (those of the callers' table RetornaMensagemSATPorCodigo): 6000 emitted; 6004 another emitter than
 // its own; 6010 content refused (bad CNPJ, no item, payments below the total, a bad number); 7000 cancelled;
 // 7002 a coupon it did not emit (or no such file); 7007 already cancelled; 8000 in operation.
@@ -201,7 +201,7 @@ namespace ACBrLib.Sat
             var serie = Serie(estado);
             estado["SAT"]["UltimoCFe"] = nCFe;
             estado["SAT"]["NumeroSerie"] = serie;
-            var uf = lib.Config(ACBrSessao.SAT, "UF", "35").Trim().ToUpperInvariant();
+            var uf = lib.Config(ACBrSessao.SAT, "UF", lib.Config(ACBrSessao.DFe, "UF", "35")).Trim().ToUpperInvariant();
             if (Digitos(uf) != uf) uf = ufs.FirstOrDefault(u => u.Substring(0, 2) == uf)?.Substring(2) ?? "35";
             var cNF = sorteio.Next(0, 1000000).ToString("000000");
             var chave = uf.PadLeft(2, '0') + quando.ToString("yyMM") + cnpj + "59" + serie + nCFe + cNF;
