@@ -45,6 +45,7 @@ namespace ACBrConfig.Tests
             { WorkingDirectory = raiz, UseShellExecute = false, RedirectStandardOutput = true });
             string linha;
             while ((linha = servidor.StandardOutput.ReadLine()) != null && !linha.Contains("listening")) { }
+            if (linha == null) throw new InvalidOperationException("O SQL Server (stand-in) nao iniciou");
             ConexaoSql.StringConexao = $"Data Source=127.0.0.1,{numeroPorta};Initial Catalog=erp;User ID=sa;Password=sa;Encrypt=false;Connect Timeout=15";
 
             Dados.Cadastros();
