@@ -60,6 +60,9 @@ namespace ACBrConfig.Tests
 
         public static string Arquivo(string nome) => Path.Combine(Application.StartupPath, nome);
 
+        // Quantos documentos as impressoras (stand-in) ja imprimiram.
+        public static int Impressos() => Directory.Exists(Arquivo("IMPRESSORA")) ? Directory.GetFiles(Arquivo("IMPRESSORA")).Length : 0;
+
         public void Dispose()
         {
             if (!servidor.HasExited) servidor.Kill();

@@ -48,12 +48,11 @@ namespace ACBrConfig.Tests
         public void ImprimeUmBoletoPorTituloEMarcaComoImpresso()
         {
             string condicao = Titulos();
-            string impressora = Ambiente.Arquivo("IMPRESSORA");
-            int antes = Directory.Exists(impressora) ? Directory.GetFiles(impressora).Length : 0;
+            int antes = Ambiente.Impressos();
 
             Assert.True(new UtilBoleto().ImprimeBoleto(Conta("001", pasta), condicao, "I"));
 
-            Assert.Equal(antes + 2, Directory.GetFiles(impressora).Length);
+            Assert.Equal(antes + 2, Ambiente.Impressos());
             Assert.All(Ids(condicao), id => Assert.Equal("S", Titulo(id, "boleto_impresso")));
         }
 

@@ -142,9 +142,11 @@ namespace ACBrConfig.Tests
                 Assert.True(Transmitir(new TransmissaoACBr(), id, modelo == "65" ? "NFCE" : "NFE"));
                 string chave = Coluna(id, "chave_nfe");
                 var t = new TransmissaoACBr();
+                int impressos = Ambiente.Impressos();
 
                 DadoNFeRetorno cancelada = t.CancelarNFe(chave, "Cancelamento por erro de digitação", Ambiente.CnpjA, Coluna(id, "xml"), modelo);
 
+                Assert.Equal(impressos + (modelo == "65" ? 1 : 0), Ambiente.Impressos());
                 Assert.Equal("135", cancelada.cStat);
                 Assert.Contains(chave, cancelada.xml_evento);
                 Assert.Equal("101", t.ConsultaChave(chave).cStat);
@@ -214,16 +216,14 @@ namespace ACBrConfig.Tests
             Assert.True(Transmitir(new TransmissaoACBr(), id, "NFCE"));
             string chave = Coluna(id, "chave_nfe"), xml = Coluna(id, "xml");
             var t = new TransmissaoACBr();
-            string impressora = Ambiente.Arquivo("IMPRESSORA");
-            int antes = Directory.Exists(impressora) ? Directory.GetFiles(impressora).Length : 0;
+            int antes = Ambiente.Impressos();
 
             t.ImprimeDanfeNFe(xml, 1, false);
             t.ImprimeDanfeNFe(xml, 2, true);
             t.ImprimeEvento(xml, t.CancelarNFe(chave, "Cancelamento por erro de digitação", Ambiente.CnpjA, xml, "55").xml_evento);
 
-            string[] impressos = Directory.GetFiles(impressora);
-            Assert.Equal(antes + 3, impressos.Length);
-            Assert.Contains(impressos, f => File.ReadAllText(f).Contains(chave.Substring(0, 4)));
+            Assert.Equal(antes + 3, Ambiente.Impressos());
+            Assert.Equal(3, Directory.GetFiles(Ambiente.Arquivo("IMPRESSORA"), "*" + chave + "*").Length);
             using (var caixa = new Mensagens())
             {
                 t.ImprimeDanfeNFe("", 1, false);

@@ -14,8 +14,6 @@ namespace ACBrConfig.Tests
 
         public SatTests() { Ambiente.Cultura(); Dados.LogaEmpresa(Ambiente.CnpjA); }
 
-        private static string[] Impressos() => Directory.Exists(Ambiente.Arquivo("IMPRESSORA")) ? Directory.GetFiles(Ambiente.Arquivo("IMPRESSORA")) : new string[0];
-
         // Venda de dois itens (18,00) em dinheiro (10,00 com 2,00 de troco) e cartao (10,00).
         private static (TransmissaoACBr t, int id, string chave) Vender()
         {
@@ -28,7 +26,7 @@ namespace ACBrConfig.Tests
         [Fact]
         public void VendaSatGravaOCupomEImprimeOExtrato()
         {
-            int impressos = Impressos().Length;
+            int impressos = Ambiente.Impressos();
             var (t, id, chave) = Vender();
 
             Assert.Matches("^35[0-9]{42}$", chave);
@@ -36,7 +34,7 @@ namespace ACBrConfig.Tests
             Assert.Equal("100", NFeTests.Coluna(id, "status_sefaz"));
             Assert.Equal(t.XMLAutorizado, NFeTests.Coluna(id, "xml"));
             Assert.Contains("CFe" + chave, t.XMLAutorizado);
-            Assert.Equal(impressos + 1, Impressos().Length);
+            Assert.Equal(impressos + 1, Ambiente.Impressos());
         }
 
         [Fact]
@@ -46,12 +44,12 @@ namespace ACBrConfig.Tests
             var t = new TransmissaoACBr();
             RetornoEventArgs evento = null;
             t.OnRetornoReceived += (s, e) => evento = e;
-            int impressos = Impressos().Length;
+            int impressos = Ambiente.Impressos();
 
             Assert.True(t.CancelarSAT(chave));
             Assert.True(evento.Sucesso);
             Assert.Contains("CFe" + chave, t.XMLAutorizado);
-            Assert.Equal(impressos + 1, Impressos().Length);
+            Assert.Equal(impressos + 1, Ambiente.Impressos());
             using (var caixa = new Mensagens())
             {
                 Assert.False(t.CancelarSAT("35" + new string('9', 42)));
@@ -69,9 +67,9 @@ namespace ACBrConfig.Tests
                 t.ConsultaStatusServicoSAT();
                 Assert.Contains("SAT-CFe em operação !", caixa.Texto);
             }
-            int impressos = Impressos().Length;
+            int impressos = Ambiente.Impressos();
             t.ImprimeDanfeSAT(NFeTests.Coluna(id, "xml"), 1);
-            Assert.Equal(impressos + 1, Impressos().Length);
+            Assert.Equal(impressos + 1, Ambiente.Impressos());
             using (var caixa = new Mensagens())
             {
                 t.ImprimeDanfeSAT("", 1);

@@ -92,22 +92,23 @@ namespace ACBrConfig.Tests
             string recebido = "";
             var smtp = new Thread(() =>
             {
-                using (TcpClient cliente = servidor.AcceptTcpClient())
-                using (var rede = cliente.GetStream())
-                using (var leitor = new StreamReader(rede))
-                using (var escritor = new StreamWriter(rede) { AutoFlush = true, NewLine = "\r\n" })
-                {
-                    escritor.WriteLine("220 teste");
-                    string linha;
-                    bool dados = false;
-                    while ((linha = leitor.ReadLine()) != null)
+                for (int conexao = 0; conexao < 2; conexao++)
+                    using (TcpClient cliente = servidor.AcceptTcpClient())
+                    using (var rede = cliente.GetStream())
+                    using (var leitor = new StreamReader(rede))
+                    using (var escritor = new StreamWriter(rede) { AutoFlush = true, NewLine = "\r\n" })
                     {
-                        if (dados) { if (linha == ".") { dados = false; escritor.WriteLine("250 ok"); } else recebido += linha + "\n"; continue; }
-                        if (linha.StartsWith("DATA")) { dados = true; escritor.WriteLine("354 envie"); }
-                        else if (linha.StartsWith("QUIT")) { escritor.WriteLine("221 tchau"); break; }
-                        else escritor.WriteLine("250 ok");
+                        escritor.WriteLine("220 teste");
+                        string linha;
+                        bool dados = false;
+                        while ((linha = leitor.ReadLine()) != null)
+                        {
+                            if (dados) { if (linha == ".") { dados = false; escritor.WriteLine("250 ok"); } else recebido += linha + "\n"; continue; }
+                            if (linha.StartsWith("DATA")) { dados = true; escritor.WriteLine("354 envie"); }
+                            else if (linha.StartsWith("QUIT")) { escritor.WriteLine("221 tchau"); break; }
+                            else escritor.WriteLine("250 ok");
+                        }
                     }
-                }
             });
             smtp.Start();
             ConfiguracaoSistema.acbr_numero_certificado = "1234";
@@ -118,11 +119,13 @@ namespace ACBrConfig.Tests
             var (chave, xml) = NFeAutorizada();
 
             Assert.True(new UteisNFeAcbr().EnviarEmailACBr(xml, "cliente@exemplo.com.br", "Segue a nota", "NF-e " + chave));
+            Assert.True(new UteisNFeAcbr().EnviarEmailACBrGeral("", "contador@exemplo.com.br", "Fechamento do mes", "Relatorio mensal"));
             smtp.Join(10000);
             servidor.Stop();
             Assert.Contains("NF-e " + chave, recebido);
             Assert.Contains(chave + "-nfe.xml", recebido);
             Assert.Contains(chave + "-nfe.pdf", recebido);
+            Assert.Contains("contador@exemplo.com.br", recebido);
 
             using (var caixa = new Mensagens())
             {
