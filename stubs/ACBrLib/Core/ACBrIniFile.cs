@@ -31,7 +31,7 @@ namespace ACBrLib.Core
             }
         }
 
-        public bool ContainsKey(string key) => valores.ContainsKey(key.Trim());
+        internal bool ContainsKey(string key) => valores.ContainsKey(key.Trim());
 
         public IEnumerator<KeyValuePair<string, string>> GetEnumerator() =>
             chaves.Select(c => new KeyValuePair<string, string>(c, valores[c])).GetEnumerator();
@@ -63,9 +63,9 @@ namespace ACBrLib.Core
         // Um indice alem do fim lanca ArgumentOutOfRangeException, como uma lista.
         public ACBrIniSection this[int index] => secoes[index];
 
-        public bool Contains(string section) => secoes.Any(s => string.Equals(s.Name, section.Trim(), StringComparison.OrdinalIgnoreCase));
+        internal bool Contains(string section) => secoes.Any(s => string.Equals(s.Name, section.Trim(), StringComparison.OrdinalIgnoreCase));
 
-        public void Remove(string section) => secoes.RemoveAll(s => string.Equals(s.Name, section.Trim(), StringComparison.OrdinalIgnoreCase));
+        internal void Remove(string section) => secoes.RemoveAll(s => string.Equals(s.Name, section.Trim(), StringComparison.OrdinalIgnoreCase));
 
         public static ACBrIniFile Parse(string ini) => Parse(ini, null);
 

@@ -49,7 +49,7 @@ namespace ACBrLib.Core
             }
         }
 
-        public string ConfigLerValor(ACBrSessao eSessao, string eChave)
+        internal string ConfigLerValor(ACBrSessao eSessao, string eChave)
         {
             lock (trava) return ACBrIniFile.Ler(ArquivoConfig)[eSessao.ToString()][eChave];
         }
