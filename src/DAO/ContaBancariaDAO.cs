@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -76,14 +77,5 @@ namespace DAO
             }
         }
 
-        private static int Int(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToInt32(valor);
-        }
-
-        private static decimal Dec(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToDecimal(valor);
-        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -178,15 +179,6 @@ namespace DAO
             return new SqlCommand(sql, Tran != null ? Tran.Connection : Conn, Tran);
         }
 
-        private static int Int(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToInt32(valor);
-        }
-
-        private static decimal Dec(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToDecimal(valor);
-        }
 
         private static DateTime? Data(object valor)
         {

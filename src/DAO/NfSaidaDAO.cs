@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -147,20 +148,15 @@ namespace DAO
             return (object)valor ?? DBNull.Value;
         }
 
-        private static decimal Dec(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToDecimal(valor);
-        }
-
         private static NfSaida Preenche(SqlDataReader data)
         {
             NfSaida rm = new NfSaida();
             rm.nf_saida_id = Convert.ToInt32(data["nf_saida_id"]);
-            rm.pessoa_id = data["pessoa_id"] == DBNull.Value ? 0 : Convert.ToInt32(data["pessoa_id"]);
+            rm.pessoa_id = Int(data["pessoa_id"]);
             rm.Tipo = data["tipo"].ToString();
             rm.modelo = data["modelo"].ToString();
             rm.serie = data["serie"].ToString();
-            rm.numero_nota = data["numero_nota"] == DBNull.Value ? 0 : Convert.ToInt32(data["numero_nota"]);
+            rm.numero_nota = Int(data["numero_nota"]);
             rm.data_emissao = data["data_emissao"] == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(data["data_emissao"]);
             rm.finNFe = data["finNFe"].ToString();
             rm.indFinal = data["indFinal"].ToString();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -38,7 +39,7 @@ namespace DAO
                     rm.AAMM = data["AAMM"].ToString();
                     rm.CNPJ = data["CNPJ"].ToString();
                     rm.serie = data["serie"].ToString();
-                    rm.nNF = data["nNF"] == DBNull.Value ? 0 : Convert.ToInt32(data["nNF"]);
+                    rm.nNF = Int(data["nNF"]);
                     rm.ie = data["ie"].ToString();
                     lista.Add(rm);
                 }

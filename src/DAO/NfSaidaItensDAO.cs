@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -35,7 +36,7 @@ namespace DAO
                 while (data.Read())
                 {
                     NfSaidaItens rm = new NfSaidaItens();
-                    rm.produto_id = data["produto_id"] == DBNull.Value ? 0 : Convert.ToInt32(data["produto_id"]);
+                    rm.produto_id = Int(data["produto_id"]);
                     rm.NomeProduto = data["descricao"].ToString();
                     rm.EAN = data["ean"].ToString();
                     rm.Ncm = data["ncm"].ToString();
@@ -88,11 +89,6 @@ namespace DAO
                 }
             }
             return lista;
-        }
-
-        private static decimal Dec(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToDecimal(valor);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -27,7 +28,7 @@ namespace DAO
                 while (data.Read())
                 {
                     NfSaidaPagamento rm = new NfSaidaPagamento();
-                    rm.forma_pagamento_id = data["forma_pagamento_id"] == DBNull.Value ? 0 : Convert.ToInt32(data["forma_pagamento_id"]);
+                    rm.forma_pagamento_id = Int(data["forma_pagamento_id"]);
                     rm.forma_pagamento_nfe_id = data["forma_pagamento_nfe_id"].ToString();
                     rm.valor = Dec(data["valor"]);
                     rm.Troco = Dec(data["troco"]);
@@ -59,11 +60,6 @@ namespace DAO
                     return (Dec(data["valor"]) - Dec(data["troco"])) - ValorNf;
                 }
             }
-        }
-
-        private static decimal Dec(object valor)
-        {
-            return valor == null || valor == DBNull.Value ? 0 : Convert.ToDecimal(valor);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -33,16 +34,11 @@ namespace DAO
                     rm.qvol = Int(data["qvol"]);
                     rm.marca = data["marca"].ToString();
                     rm.vol = data["vol"].ToString();
-                    rm.peso_liquido = data["peso_liquido"] == DBNull.Value ? 0 : Convert.ToDecimal(data["peso_liquido"]);
-                    rm.peso_bruto = data["peso_bruto"] == DBNull.Value ? 0 : Convert.ToDecimal(data["peso_bruto"]);
+                    rm.peso_liquido = Dec(data["peso_liquido"]);
+                    rm.peso_bruto = Dec(data["peso_bruto"]);
                     return rm;
                 }
             }
-        }
-
-        private static int Int(object valor)
-        {
-            return valor == DBNull.Value ? 0 : Convert.ToInt32(valor);
         }
     }
 }

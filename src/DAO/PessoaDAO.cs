@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -44,7 +45,7 @@ namespace DAO
                     rm.EnderecoPessoa.Cidade = data["nome_cidade"].ToString();
                     rm.EnderecoPessoa.Estado = data["estado"].ToString();
                     rm.EnderecoPessoa.cep = data["cep"].ToString();
-                    rm.EnderecoPessoa.codigo_pais = data["codigo_pais"] == DBNull.Value ? 0 : Convert.ToInt32(data["codigo_pais"]);
+                    rm.EnderecoPessoa.codigo_pais = Int(data["codigo_pais"]);
                     rm.EnderecoPessoa.nome_pais = data["nome_pais"].ToString();
                     rm.ContatoPessoa.telefone_celular = data["telefone_celular"].ToString();
                     return rm;

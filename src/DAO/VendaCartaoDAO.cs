@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using POJOS;
+using static DAO.Leitura;
 
 namespace DAO
 {
@@ -28,7 +29,7 @@ namespace DAO
                         return null;
                     VendaCartao rm = new VendaCartao();
                     rm.Cnpj = data["cnpj"].ToString();
-                    rm.bandeira_nfe_id = data["bandeira_nfe_id"] == DBNull.Value ? 0 : Convert.ToInt32(data["bandeira_nfe_id"]);
+                    rm.bandeira_nfe_id = Int(data["bandeira_nfe_id"]);
                     rm.Nsu = data["nsu"].ToString();
                     return rm;
                 }
