@@ -10,11 +10,6 @@ namespace ACBr.Net.Core.Extensions
     }
 }
 
-namespace ACBrLib
-{
-    public static class ACBrLibInfo { public const string Nome = "ACBrLib (stand-in)"; }
-}
-
 namespace ACBrLib.Core.DFe
 {
     public enum TipoAmbiente { taProducao = 0, taHomologacao = 1 }

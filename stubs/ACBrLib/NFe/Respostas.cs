@@ -12,12 +12,10 @@ namespace ACBrLib.NFe
             int.TryParse(envio["CStat"], out var cStat);
             CStat = cStat;
             XMotivo = envio["XMotivo"];
-            NRec = envio["nRec"];
         }
 
         public int CStat { get; }
         public string XMotivo { get; }
-        public string NRec { get; }
     }
 
     public class EnviarNFeResposta : RespostaBase

@@ -13,9 +13,6 @@ namespace ACBrLib.PosPrinter
 
         public ACBrPosPrinter(string eArqConfig = "", string eChaveCrypt = "") : base(eArqConfig, eChaveCrypt) { }
 
-        // Imprime um texto como veio; devolve nada, como a impressora.
-        public void Imprimir(string aString) => Impressora.Imprimir("POSPRINTER", aString ?? "");
-
         // Uma linha, quebrada em pedacos de 48 colunas.
         internal ACBrPosPrinter Linha(string linha = "")
         {
