@@ -119,13 +119,17 @@ namespace ACBrConfig.Tests
             var (chave, xml) = NFeAutorizada();
 
             Assert.True(new UteisNFeAcbr().EnviarEmailACBr(xml, "cliente@exemplo.com.br", "Segue a nota", "NF-e " + chave));
-            Assert.True(new UteisNFeAcbr().EnviarEmailACBrGeral("", "contador@exemplo.com.br", "Fechamento do mes", "Relatorio mensal"));
+            string anexo = Ambiente.Arquivo("relatorio.txt");
+            File.WriteAllText(anexo, "Fechamento de novembro");
+            Assert.True(new UteisNFeAcbr().EnviarEmailACBrGeral(anexo, "contador@exemplo.com.br", "Fechamento do mes", "Relatorio mensal"));
             smtp.Join(10000);
             servidor.Stop();
             Assert.Contains("NF-e " + chave, recebido);
             Assert.Contains(chave + "-nfe.xml", recebido);
             Assert.Contains(chave + "-nfe.pdf", recebido);
             Assert.Contains("contador@exemplo.com.br", recebido);
+            Assert.Contains("relatorio.txt", recebido);
+            Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(anexo)), recebido);
 
             using (var caixa = new Mensagens())
             {

@@ -538,6 +538,8 @@ namespace ACBrConfig
                 acBrMail.SetSubject(Assunto);
                 acBrMail.AddBody(Mensagem);
                 acBrMail.AddAltBody(Mensagem);
+                if (!String.IsNullOrEmpty(ArquivoAnexo))
+                    acBrMail.AddAttachment(ArquivoAnexo, Path.GetFileName(ArquivoAnexo));
                 acBrMail.Send();
                 return true;
             }

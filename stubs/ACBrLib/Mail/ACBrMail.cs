@@ -1,7 +1,8 @@
 // Stand-in for ACBrLib's ACBrMail (ACBrLib.Mail.ACBrMail), written for this project from its callers only
-// (UteisNFeAcbr.EnviarEmailACBrGeral): Clear, AddAddress, SetSubject, AddBody, AddAltBody, Send, Dispose.
+// (UteisNFeAcbr.EnviarEmailACBrGeral): Clear, AddAddress, SetSubject, AddBody, AddAltBody, AddAttachment, Send, Dispose.
 // Sent for real through the configuration's Email session (Mail/Smtp.cs).
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Mail;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -12,6 +13,7 @@ namespace ACBrLib.Mail
     public class ACBrMail : ACBrLibBase
     {
         private readonly List<MailAddress> para = new List<MailAddress>();
+        private readonly List<KeyValuePair<string, string>> anexos = new List<KeyValuePair<string, string>>();
         private string assunto = "", corpo = "", corpoAlt = "";
 
         public ACBrMail(string eArqConfig = "", string eChaveCrypt = "") : base(eArqConfig, eChaveCrypt) { }
@@ -19,6 +21,7 @@ namespace ACBrLib.Mail
         public void Clear()
         {
             para.Clear();
+            anexos.Clear();
             assunto = corpo = corpoAlt = "";
         }
 
@@ -30,11 +33,17 @@ namespace ACBrLib.Mail
 
         public void AddAltBody(string eAltBody) => corpoAlt += eAltBody ?? "";
 
+        // O arquivo e o nome com que segue anexo (o nome do arquivo quando nao vem nenhum).
+        public void AddAttachment(string eFileName, string eDescription = "") =>
+            anexos.Add(new KeyValuePair<string, string>(eFileName, string.IsNullOrWhiteSpace(eDescription) ? Path.GetFileName(eFileName) : eDescription));
+
         public void Send()
         {
             using (var mensagem = new MailMessage { Subject = assunto, Body = corpo })
             {
                 para.ForEach(mensagem.To.Add);
+                foreach (var anexo in anexos)
+                    mensagem.Attachments.Add(new Attachment(new MemoryStream(File.ReadAllBytes(anexo.Key)), anexo.Value));
                 mensagem.IsBodyHtml = Regex.IsMatch(corpo, "<[a-zA-Z/][^>]*>");
                 if (corpoAlt != "" && corpoAlt != corpo)
                     mensagem.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(corpoAlt, Encoding.UTF8, "text/plain"));
