@@ -61,13 +61,14 @@ namespace ACBrConfig.Tests
         {
             string condicao = Titulos();
             int conta = Conta("756", pasta);
+            int enviadas = Convert.ToInt32(Dados.Escalar("SELECT COUNT(*) FROM remessa_enviada WHERE numero_remessa = 6"));
 
             Assert.True(new UtilBoleto().GerarRemesa(conta, condicao, "R"));
 
             string remessa = File.ReadAllText(Path.Combine(pasta, "00000006.rem"));
             Assert.All(Ids(condicao), id => Assert.Contains(id + "/", remessa.Replace(Titulo(id, "nf_saida_id") + "/", id + "/")));
             Assert.Equal(6, Convert.ToInt32(Dados.Escalar("SELECT numero_remessa FROM conta_bancaria WHERE conta_bancaria_id = @p0", conta)));
-            Assert.Equal(1, Convert.ToInt32(Dados.Escalar("SELECT COUNT(*) FROM remessa_enviada WHERE numero_remessa = 6")));
+            Assert.Equal(enviadas + 1, Convert.ToInt32(Dados.Escalar("SELECT COUNT(*) FROM remessa_enviada WHERE numero_remessa = 6")));
             Assert.All(Ids(condicao), id => Assert.Equal("6", Titulo(id, "numero_remessa")));
         }
 
@@ -87,15 +88,18 @@ namespace ACBrConfig.Tests
             }
         }
 
-        [Fact]
-        public void RetornoBaixaOsTitulosPagos()
+        // O Bradesco (237) registra o nosso numero com 11 digitos; GeraRetorno o recorta para achar o titulo.
+        [Theory]
+        [InlineData("001", "00000006.rem")]
+        [InlineData("237", "CB000006.rem")]
+        public void RetornoBaixaOsTitulosPagos(string banco, string remessa)
         {
             string condicao = Titulos();
-            int conta = Conta("001", pasta);
+            int conta = Conta(banco, pasta);
             ConfiguracaoSistema.ContaBancariaIdBoleto = conta;
             Assert.True(new UtilBoleto().GerarRemesa(conta, condicao, "R"));
             // O banco devolve a remessa: o primeiro titulo pago hoje (9,00 + 0,50 de juros), o segundo rejeitado.
-            string[] linhas = File.ReadAllLines(Path.Combine(pasta, "00000006.rem"));
+            string[] linhas = File.ReadAllLines(Path.Combine(pasta, remessa));
             int titulo = 0;
             for (int i = 0; i < linhas.Length; i++)
                 if (linhas[i].StartsWith("1"))
@@ -104,13 +108,19 @@ namespace ACBrConfig.Tests
                         : "03" + "".PadRight(30) + "Sacado nao encontrado".PadRight(40) + "00000000" + new string('0', 39)) + linhas[i].Substring(230);
             File.WriteAllLines(Path.Combine(pasta, "RET001.ret"), linhas);
 
-            Assert.True(new UtilBoleto().LeRetorno(pasta, "RET001.ret", true));
+            using (var caixa = new Mensagens())
+            {
+                Assert.True(new UtilBoleto().LeRetorno(pasta, "RET001.ret", true));
+                Assert.Equal("", caixa.Texto);
+            }
 
             int pago = Ids(condicao)[0];
             Assert.Equal(2, UtilBoleto.ListaBaixados.Count);
             var baixado = (BaixaTituloAutomatico)UtilBoleto.ListaBaixados[0];
             Assert.Equal(9.50m, baixado.ValorRecebido);
             Assert.Equal(0.50m, baixado.ValorJuros);
+            Assert.Equal(pago, Convert.ToInt32(baixado.NossoNumero));
+            Assert.NotEqual("", baixado.DataVencimento);
             Assert.Contains("Sacado nao encontrado", ((BaixaTituloAutomatico)UtilBoleto.ListaBaixados[1]).MotivoRejeicao);
             Assert.Equal(9.50m, Convert.ToDecimal(Titulo(pago, "valor_pago")));
             Assert.Equal("", Titulo(Ids(condicao)[1], "valor_pago"));

@@ -18,7 +18,8 @@
 //   88   8  file date
 // Title (one line per title)
 //    1   1  "1"
-//    2  20  nosso número, as titulos.ini has it; a return carries it exactly as the remittance had it
+//    2  20  nosso número at the width the bank registers it: 237 (Bradesco) 11 digits, 33 (Santander) 12, left-padded
+//           with zeros; the other banks as titulos.ini has it. A return carries it exactly as the remittance had it
 //   22  15  document number
 //   37   8  due date
 //   45  13  document value
@@ -73,14 +74,18 @@ namespace ACBrLib.Boleto
             ["02"] = "Entrada confirmada", ["03"] = "Entrada rejeitada", ["06"] = "Liquidação"
         };
 
+        // Largura do nosso numero por codigo de banco, para os bancos que o registram com zeros a esquerda.
+        private static readonly Dictionary<int, int> LarguraNossoNumero = new Dictionary<int, int> { [237] = 11, [33] = 12 };
+
         internal static void GravarRemessa(string arquivo, string banco, string codigoCedente, string cnpjCedente,
             string nomeCedente, int numero, IList<TituloBanco> titulos)
         {
             var texto = new StringBuilder();
             texto.Append("01").Append(Num(banco, 3)).Append(Txt(codigoCedente, 20)).Append(Txt(cnpjCedente, 14))
                 .Append(Txt(nomeCedente, 40)).Append(Num(numero.ToString(), 8)).Append(Data(DateTime.Today)).Append("\r\n");
+            int.TryParse(banco, out var codigoBanco);
             foreach (var t in titulos)
-                texto.Append('1').Append(Txt(t.NossoNumero, 20)).Append(Txt(t.NumeroDocumento, 15)).Append(Data(t.Vencimento))
+                texto.Append('1').Append(Txt(LarguraNossoNumero.TryGetValue(codigoBanco, out var largura) ? Num(t.NossoNumero, largura) : t.NossoNumero, 20)).Append(Txt(t.NumeroDocumento, 15)).Append(Data(t.Vencimento))
                     .Append(Valor(t.ValorDocumento)).Append(Txt(t.SacadoCNPJCPF, 14)).Append(Txt(t.SacadoNome, 40))
                     .Append(Num(t.Ocorrencia, 2)).Append(Txt(t.TextoOcorrencia, 30)).Append(Txt(t.MotivoRejeicao, 40))
                     .Append(Data(t.DataCredito)).Append(Valor(t.ValorRecebido)).Append(Valor(t.ValorDesconto))
