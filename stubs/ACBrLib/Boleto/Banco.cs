@@ -84,8 +84,9 @@ namespace ACBrLib.Boleto
             texto.Append("01").Append(Num(banco, 3)).Append(Txt(codigoCedente, 20)).Append(Txt(cnpjCedente, 14))
                 .Append(Txt(nomeCedente, 40)).Append(Num(numero.ToString(), 8)).Append(Data(DateTime.Today)).Append("\r\n");
             int.TryParse(banco, out var codigoBanco);
+            string NossoNumero(string valor) => LarguraNossoNumero.TryGetValue(codigoBanco, out var largura) ? Num(valor, largura) : valor;
             foreach (var t in titulos)
-                texto.Append('1').Append(Txt(LarguraNossoNumero.TryGetValue(codigoBanco, out var largura) ? Num(t.NossoNumero, largura) : t.NossoNumero, 20)).Append(Txt(t.NumeroDocumento, 15)).Append(Data(t.Vencimento))
+                texto.Append('1').Append(Txt(NossoNumero(t.NossoNumero), 20)).Append(Txt(t.NumeroDocumento, 15)).Append(Data(t.Vencimento))
                     .Append(Valor(t.ValorDocumento)).Append(Txt(t.SacadoCNPJCPF, 14)).Append(Txt(t.SacadoNome, 40))
                     .Append(Num(t.Ocorrencia, 2)).Append(Txt(t.TextoOcorrencia, 30)).Append(Txt(t.MotivoRejeicao, 40))
                     .Append(Data(t.DataCredito)).Append(Valor(t.ValorRecebido)).Append(Valor(t.ValorDesconto))
