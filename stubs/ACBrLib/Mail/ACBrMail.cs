@@ -33,9 +33,8 @@ namespace ACBrLib.Mail
 
         public void AddAltBody(string eAltBody) => corpoAlt += eAltBody ?? "";
 
-        // O arquivo e o nome com que segue anexo (o nome do arquivo quando nao vem nenhum).
-        public void AddAttachment(string eFileName, string eDescription = "") =>
-            anexos.Add(new KeyValuePair<string, string>(eFileName, string.IsNullOrWhiteSpace(eDescription) ? Path.GetFileName(eFileName) : eDescription));
+        // O arquivo e o nome com que segue anexo.
+        public void AddAttachment(string eFileName, string eDescription) => anexos.Add(new KeyValuePair<string, string>(eFileName, eDescription));
 
         public void Send()
         {
