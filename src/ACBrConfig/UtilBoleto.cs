@@ -210,7 +210,7 @@ namespace ACBrConfig
 							"  FROM conta_pagar_receber C (NOLOCK) " +
 							"    INNER JOIN pessoa P (NOLOCK)ON(P.pessoa_id = C.pessoa_id) " +
 							"    INNER JOIN pessoa_documento D(NOLOCK) ON(D.pessoa_id = P.pessoa_id) " +
-							"    INNER JOIN pessoa_endereco E(NOLOCK) ON(E.pessoa_id = P.pessoa_id) " +
+							"    INNER JOIN pessoa_endereco E(NOLOCK) ON(E.pessoa_endereco_id = (SELECT MIN(EP.pessoa_endereco_id) FROM pessoa_endereco EP (NOLOCK) WHERE EP.pessoa_id = P.pessoa_id)) " +
 							"    INNER JOIN cidade CID(NOLOCK) ON(CID.cod_cidade = E.codibge) " +
 							"WHERE C.conta_pagar_receber_id IN (" + LimpaCondicaoIn(CondicaoInTitulos) + ")";
 			try
@@ -266,7 +266,7 @@ namespace ACBrConfig
 			"  FROM conta_pagar_receber C (NOLOCK) " +
 			"    INNER JOIN pessoa P (NOLOCK)ON(P.pessoa_id = C.pessoa_id) " +
 			"    INNER JOIN pessoa_documento D(NOLOCK) ON(D.pessoa_id = P.pessoa_id) " +
-			"    INNER JOIN pessoa_endereco E(NOLOCK) ON(E.pessoa_id = P.pessoa_id) " +
+			"    INNER JOIN pessoa_endereco E(NOLOCK) ON(E.pessoa_endereco_id = (SELECT MIN(EP.pessoa_endereco_id) FROM pessoa_endereco EP (NOLOCK) WHERE EP.pessoa_id = P.pessoa_id)) " +
 			"    INNER JOIN cidade CID(NOLOCK) ON(CID.cod_cidade = E.codibge) " +
 			"WHERE C.conta_pagar_receber_id IN (" + LimpaCondicaoIn(CondicaoInTitulos) + ")";
 			int sequencia = 1;

@@ -17,7 +17,7 @@ namespace DAO
                                         "        N.valor_despesas , N.valor_fcp , N.valor_fcp_st , N.FCPUFDest , N.ICMSUFDest , N.ICMSUFRemet , N.valor_nf , " +
                                         "        E.estado , O.nome_natureza " +
                                         "  FROM nf_saida N (NOLOCK) " +
-                                        "    LEFT JOIN pessoa_endereco E (NOLOCK) ON (E.pessoa_id = N.pessoa_id) " +
+                                        "    LEFT JOIN pessoa_endereco E (NOLOCK) ON (E.pessoa_endereco_id = (SELECT MIN(EP.pessoa_endereco_id) FROM pessoa_endereco EP (NOLOCK) WHERE EP.pessoa_id = N.pessoa_id)) " +
                                         "    LEFT JOIN natureza_operacao O (NOLOCK) ON (O.natureza_operacao_id = N.natureza_operacao_id) ";
 
         public NfSaidaDAO(SqlConnection conn)

@@ -21,7 +21,7 @@ namespace DAO
                             "        CID.nome_cidade , C.telefone_celular " +
                             "  FROM pessoa P (NOLOCK) " +
                             "    LEFT JOIN pessoa_documento D (NOLOCK) ON (D.pessoa_id = P.pessoa_id) " +
-                            "    LEFT JOIN pessoa_endereco E (NOLOCK) ON (E.pessoa_id = P.pessoa_id) " +
+                            "    LEFT JOIN pessoa_endereco E (NOLOCK) ON (E.pessoa_endereco_id = (SELECT MIN(EP.pessoa_endereco_id) FROM pessoa_endereco EP (NOLOCK) WHERE EP.pessoa_id = P.pessoa_id)) " +
                             "    LEFT JOIN cidade CID (NOLOCK) ON (CID.cod_cidade = E.codibge) " +
                             "    LEFT JOIN pessoa_contato C (NOLOCK) ON (C.pessoa_id = P.pessoa_id) " +
                             " WHERE P.pessoa_id = @pessoa_id ";

@@ -64,6 +64,10 @@ namespace ACBrConfig.Tests
             Assert.Equal(t.XMLAutorizado, Coluna(id, "xml"));
             Assert.Equal(DateTime.Today, Convert.ToDateTime(Coluna(id, "data_emissao")).Date);
             Assert.Equal(t.XMLAutorizado, File.ReadAllText(Ambiente.Arquivo($"XML_VENDAS/NFe/{Ambiente.CnpjA}/NFCe/{chave}-nfe.xml")));
+            // um cliente com dois enderecos: a busca pela chave acha a nota uma vez so
+            Dados.Inserir("INSERT INTO pessoa_endereco (pessoa_id, logradouro, numero, codibge, cep, estado) VALUES (@p0, 'Rua da Entrega', '5', '3550308', '01002000', 'SP')", Dados.Cliente);
+            using (SqlConnection conn = new ConexaoSql().Open())
+                Assert.Single(new NfSaidaDAO(conn).ConsultaNf_chavenfe(chave));
         }
 
         [Fact]
