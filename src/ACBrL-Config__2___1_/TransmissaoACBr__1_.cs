@@ -837,6 +837,7 @@ namespace ACBrConfig
             catch (Exception ex)
             {
                 UTEIS.UteisForms.ArquivoLog(ArquivoMensagem, "ConsultaNotaDuplicata: " + ex.Message);
+                throw;
             }
             return mRetorno;
         }

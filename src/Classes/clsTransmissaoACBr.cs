@@ -81,7 +81,7 @@ namespace ACBrConfig
                     iniVenda[Produto]["cProd"] = rm.produto_id.ToString();
                     iniVenda[Produto]["xProd"] = rm.NomeProduto;
                     iniVenda[Produto]["qCom"] = rm.quantidade.ToString("N4");
-                    iniVenda[Produto]["vUnCom"] = rm.preco_venda.ToString("N2");
+                    iniVenda[Produto]["vUnCom"] = rm.preco_venda.ToString("0.00");
                     iniVenda[Produto]["cEAN"] = codEAN;
                     iniVenda[Produto]["uCom"] = rm.Unidade;
                     iniVenda[Produto]["NCM"] = rm.Ncm;
@@ -144,7 +144,7 @@ namespace ACBrConfig
                             iniVenda[PIS]["CST"] = rm.cst_pis_cofins;
                             iniVenda[PIS]["pPIS"] = rm.aliquota_pis.ToString();
                             iniVenda[PIS]["vPIS"] = rm.valor_pis.ToString();
-                            iniVenda[COFINS]["CST"] = "01";
+                            iniVenda[COFINS]["CST"] = rm.cst_pis_cofins;
                             iniVenda[COFINS]["pCOFINS"] = rm.aliquota_cofins.ToString();
                             iniVenda[COFINS]["vCOFINS"] = rm.valor_cofins.ToString();
                         }
@@ -246,7 +246,7 @@ namespace ACBrConfig
                     }
 
                     iniVenda[Pagto]["cMP"] = FormaPagto;
-                    iniVenda[Pagto]["vMP"] = vMP.ToString("N2");
+                    iniVenda[Pagto]["vMP"] = vMP.ToString("0.00");
 
                     if(UteisEmpresa.Estado == "CE")
                     {
@@ -302,6 +302,7 @@ namespace ACBrConfig
             {
                 System.Windows.Forms.MessageBox.Show(" Erro :: " + _erro.Message);
                 UteisForms.ArquivoLog(ArquivoMensagem, "DadosDestinatario : " + _erro.Message);
+                throw;
             }
         }
 
@@ -414,11 +415,7 @@ namespace ACBrConfig
         private void AutXml()
         {
             string CnpjCont = LocalizarEmpresaContabilidade();
-            if (CnpjCont == "" || CnpjCont == "0")
-            {
-                _vendaIni["autXML001"]["CNPJ"] = "11222333000181"; // sem contabilidade cadastrada, usa o CNPJ padrão
-            }
-            else
+            if (CnpjCont != "" && CnpjCont != "0") // sem contabilidade cadastrada, nenhum CNPJ autorizado
             {
 
                 _vendaIni["autXML001"]["CNPJ"] = CnpjCont;
@@ -580,6 +577,7 @@ namespace ACBrConfig
             catch (Exception erro)
             {
                 UteisForms.ArquivoLog(ArquivoMensagem, "gerNFSaida : DadosNotaFiscal " + erro.Message);
+                throw;
             }
             finally
             {
@@ -638,7 +636,7 @@ namespace ACBrConfig
 
                 oCon.Close();
             }
-            catch (Exception) {}
+            catch (Exception) { rmDadosCartao = null; }
         }
 
 

@@ -305,10 +305,10 @@ namespace ACBrConfig
         {
 
             SAT = new ACBrLib.Sat.ACBrSat("", "");
-            SAT.Inicializar();
 
             try
             {
+                SAT.Inicializar();
                 ACBrLib.Sat.ConsultarSatResposta e = SAT.ConsultarSAT();
 
                 ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(
@@ -316,7 +316,7 @@ namespace ACBrConfig
 
                 if ((ini[0])["CodigoDeRetorno"] != "8000")
                 {
-                    MessageBox.Show("Erro na comunicação com o SAT ! \n" + RetornaMensagemSATPorCodigo(Convert.ToInt32((ini["ENVIO"])["CodigoDeRetorno"])), "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Erro na comunicação com o SAT ! \n" + RetornaMensagemSATPorCodigo(Convert.ToInt32((ini[0])["CodigoDeRetorno"])), "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
                 else

@@ -165,7 +165,6 @@ namespace ACBrConfig
                         string vBaixaAc = "";
                         if (rmDadosCartao != null)
                         {
-                            _vendaIni[_sessaoPagamento]["indPag"] = "1";
                             _vendaIni[_sessaoPagamento]["tpIntegra"] = "2";
                             _vendaIni[_sessaoPagamento]["CNPJ"] = rmDadosCartao.Cnpj;
                             if (rmDadosCartao.bandeira_nfe_id < 28) { vBaixaAc = rmDadosCartao.bandeira_nfe_id.ToString().PadLeft(2, '0'); }
@@ -175,7 +174,6 @@ namespace ACBrConfig
                         }
                         else
                         {
-                            _vendaIni[_sessaoPagamento]["indPag"] = "1";
                             _vendaIni[_sessaoPagamento]["tpIntegra"] = "2";
                             vBaixaAc = "99";
                             _vendaIni[_sessaoPagamento]["tBand"] = vBaixaAc;

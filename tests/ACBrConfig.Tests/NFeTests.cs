@@ -208,6 +208,11 @@ namespace ACBrConfig.Tests
             string chave = Coluna(id, "chave_nfe");
 
             Assert.Equal(Coluna(id, "xml"), t.recuperar_xml("65", chave, false));
+            // o autorizado guardado na pasta do mes; na raiz ficou um XML nao autorizado do mesmo numero, com outra chave
+            string pasta = Ambiente.Arquivo($"XML_VENDAS/NFe/{Ambiente.CnpjA}/NFCe/");
+            Directory.CreateDirectory(pasta + "mes");
+            File.Move(pasta + chave + "-nfe.xml", pasta + "mes/" + chave + "-nfe.xml");
+            File.WriteAllText(pasta + chave.Substring(0, 34) + "9000000000-nfe.xml", Coluna(id, "xml_envio"));
             RetornoRecuperarXml porNumero = t.recuperar_xml_numero_serie("65", numero.ToString(), "1");
             Assert.Equal(chave, porNumero.chaveNfe);
             Assert.Contains("Autorizado o uso da NF-e", porNumero.xml);
@@ -241,11 +246,13 @@ namespace ACBrConfig.Tests
         public void IcmsPorRegimeETextoDoSimples()
         {
             int id = NotaNFe();
+            Dados.Escalar("UPDATE nf_saida_itens SET cst = '051' WHERE nf_saida_id = @p0 AND numero_item = 2", id);
             var t = new TransmissaoACBr();
             ACBrIniFile normal = ACBrIniFile.Parse(t.ToNFCeIni(null, null, id, "", "", "", "NFE"));
             Assert.Equal("3", normal["Emitente"]["CRT"]);
             Assert.Equal("00", normal["ICMS001"]["CST"]);
             Assert.Equal("", normal["ICMS001"]["CSOSN"]);
+            Assert.Equal("", normal["autXML001"]["CNPJ"]);
 
             ConfiguracaoSistema.TipoEmpresa = "2";
             ConfiguracaoSistema.AliquotaICMSSimplesNacional = 2.5m;
@@ -253,6 +260,7 @@ namespace ACBrConfig.Tests
             ConfiguracaoSistema.TipoEmpresa = "0";
             Assert.Equal("1", simples["Emitente"]["CRT"]);
             Assert.NotEqual("", simples["ICMS001"]["CSOSN"]);
+            Assert.Equal("900", simples["ICMS002"]["CSOSN"]);
             Assert.Contains("OPTANTE PELO SIMPLES NACIONAL", simples["DadosAdicionais"]["Complemento"]);
             Assert.Contains("Fonte IBPT", simples["DadosAdicionais"]["Complemento"]);
         }

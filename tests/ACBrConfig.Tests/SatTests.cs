@@ -99,6 +99,13 @@ namespace ACBrConfig.Tests
             Assert.Equal("102", (string)cfe.Descendants("CSOSN").First());
             Assert.Empty(cfe.Descendants("vICMS").Where(e => e.Parent.Name == "ICMS"));
             Assert.Equal(new[] { "8.00", "10.00" }, cfe.Descendants("vMP").Select(e => e.Value));
+
+            // item com ICMS ST (060): o COFINS leva o mesmo CST de PIS/COFINS do item
+            int st = Dados.Nota("59", ++numero, new object[] { 1, 18m, 0m });
+            Dados.Escalar("UPDATE nf_saida_itens SET cst = '060', cst_pis_cofins = '06' WHERE nf_saida_id = @p0", st);
+            Assert.True(NFeTests.Transmitir(new TransmissaoACBr(), st, "SAT"));
+            cfe = XElement.Parse(NFeTests.Coluna(st, "xml"));
+            Assert.Equal("06", (string)cfe.Descendants("COFINS").First().Element("CST"));
         }
     }
 }

@@ -82,7 +82,7 @@ namespace ACBrConfig
                         if (POJOS.ConfiguracaoSistema.configura_IPI_ou_IPIDevol == "1")
                         {
                             _vendaIni[strProduto]["pDevol"] = rmItens.percentual_ipi.ToString("N2"); //IPI percentual ipi gera o XML para a devolucao
-                            _vendaIni[strProduto]["vIPIDevol "] = rmItens.valor_ipi.ToString("N2"); // valor_ipi
+                            _vendaIni[strProduto]["vIPIDevol"] = rmItens.valor_ipi.ToString("N2"); // valor_ipi
                         }
                     }
 
@@ -316,7 +316,7 @@ namespace ACBrConfig
                         else if (rmItens.cst == "041")
                             _vendaIni[strICMS]["CSOSN"] = "300";
                         else if (rmItens.cst == "051")
-                            _vendaIni[strICMS]["CST"] = "900";
+                            _vendaIni[strICMS]["CSOSN"] = "900";
                         else if (rmItens.cst == "060")
                         {
                             _vendaIni[strICMS]["CSOSN"] = "500";
@@ -390,7 +390,7 @@ namespace ACBrConfig
                         {
                             _vendaIni[strICMS]["vBCFCPST"] = rmItens.base_FCP_ST.ToString("N2");
                             _vendaIni[strICMS]["pFCPST"] = rmItens.aliquota_FCP_ST.ToString("N2");
-                            _vendaIni[strICMS]["vFCPST "] = rmItens.valor_FCP_ST.ToString("N2");
+                            _vendaIni[strICMS]["vFCPST"] = rmItens.valor_FCP_ST.ToString("N2");
                         }
 
                         _vendaIni[strPIS]["CST"] = rmItens.cst_pis_cofins;

@@ -163,7 +163,7 @@ namespace ACBrConfig
 
                         UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : cstat 539 - antes  xMotivo.Length  = " + xMotivo.Length);
                         UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : cstat 539 - antes  xMotivo = " + xMotivo);
-                        if (xMotivo.Length > where + looking_for.Length + 2)
+                        if (xMotivo.Length >= where + looking_for.Length + 44)
                         {
                             retChave = xMotivo.Substring(where + 2, 44);
                             retChave = UteisForms.SoNumeros(retChave);
@@ -189,7 +189,6 @@ namespace ACBrConfig
                                 result.Sucesso = false;
 
                             UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat); ;
-                            result.Sucesso = true;
 
                             return result;
                         }
@@ -404,7 +403,7 @@ namespace ACBrConfig
                                         int diferenca = Msgcstat.Length - (where + looking_for.Length);
                                         retChave = Msgcstat.Substring(where + looking_for.Length, diferenca);
                                         retChave = UteisForms.SoNumeros(retChave); //pega o final da string
-                                        retChave = retChave.Substring(0, 44);
+                                        retChave = retChave.Length >= 44 ? retChave.Substring(0, 44) : "";
                                     }
 
                                     if (!UteisForms.IsNumeric(retChave))
@@ -463,7 +462,7 @@ namespace ACBrConfig
                     String msg = "Ocorreu um Erro durante a transmissão da nota !\n" + e.Message;
                     UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " - EXCESSAO: " + e.Message); ;
                     MessageBox.Show(msg, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                    result.Sucesso = true;
+                    result.Sucesso = false;
                     return result;
                 }
             }
@@ -635,7 +634,7 @@ namespace ACBrConfig
 
                 if (TipoTransmissao == "C")
                 {
-                    AtualizarNfeErro2(IdNotaFiscal, 2, e.Message, rmNfSaidaDAO, Tran);
+                    AtualizarNfeErro2(IdNotaFiscal, 2, e.Message, "", rmNfSaidaDAO, Tran);
                 }
 
                 throw e;

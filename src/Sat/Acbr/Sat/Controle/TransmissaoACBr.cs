@@ -94,7 +94,6 @@ namespace ACBrConfig
                             ret.xml = "";
                             int TamXML = caminho.Length;
                             ret.chaveNfe = chaveObtida;
-                            return ret;
 
                         }
 
