@@ -32,6 +32,13 @@ namespace ACBrConfig.Tests
             int conta = Dados.Inserir("INSERT INTO conta_bancaria (codbanco, agencia, digito_agencia, numero_conta, digito_conta, codigo_cedente, digito_cedente, convenio, variacao_carteira, caminho_remessa, caminho_retorno) " +
                                       "VALUES ('756', '3069', '0', '12345', '6', '98765', '4', '', '', '/tmp/rem', '/tmp/ret')");
             ConfiguracaoSistema.ContaBancariaIdBoleto = conta;
+            ConfiguracaoSistema.acbr_tentativas_nfe = "";
+            using (var caixa = new Mensagens())
+            {
+                new UteisNFeAcbr().CarregaConfig();
+                Assert.NotEqual("", caixa.Texto);
+            }
+            ConfiguracaoSistema.acbr_tentativas_nfe = "5";
             new UteisNFeAcbr().CarregaConfig();
             ConfiguracaoSistema.ContaBancariaIdBoleto = 0;
             ACBrIniFile config = ACBrIniFile.Parse(File.ReadAllText(Ambiente.Arquivo("ACBrLib.ini")));
@@ -40,6 +47,7 @@ namespace ACBrConfig.Tests
             Assert.EndsWith("XML_VENDAS\\MDFe\\", config["MDFe"]["PathMDFe"]);
             Assert.Equal("987654", config["Cedente"]["CodigoCedente"]);
             Assert.Equal("/tmp/rem", config["BoletoRemessa"]["DirArqRemessa"]);
+            Assert.Equal("9", config["Banco"]["IndiceACBr"]);
 
             var (chave, xml) = NFeAutorizada();
             var uteis = new UteisNFeAcbr();

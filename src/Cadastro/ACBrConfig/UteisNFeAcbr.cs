@@ -186,6 +186,7 @@ namespace ACBrConfig
         {
             bool retornoCancelamento = true;
             SplashScreenManager.Show<FrmWait>();
+            ACBrNFe = new ACBrLib.NFe.ACBrNFe("", "");
             try
             {
                 ACBrNFe.LimparLista();
@@ -200,7 +201,7 @@ namespace ACBrConfig
 
                 if (Status == "135")
                 {
-                    retornoCancelamento = false;
+                    retornoCancelamento = true;
                     string arquivoXML = retIni[0]["XML"];
                     string protocolorecibo = retIni[0]["nProt"];
 
@@ -219,12 +220,14 @@ namespace ACBrConfig
             }
             catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 retornoCancelamento = false;
             }
             finally
             {
                 SplashScreenManager.Close();
-                
+                ACBrNFe.Dispose();
+                ACBrNFe = null;
             }
             return retornoCancelamento;
         }       
@@ -361,7 +364,7 @@ namespace ACBrConfig
                 else
                     ACBrCTe.ConfigGravarValor(ACBrLib.Core.ACBrSessao.CTe, "Ambiente", TipoAmbiente.taProducao);
 
-                ACBrNFe.ConfigGravarValor(ACBrLib.Core.ACBrSessao.CTe, "SSLType", "5");
+                ACBrCTe.ConfigGravarValor(ACBrLib.Core.ACBrSessao.CTe, "SSLType", "5");
                 ACBrCTe.ConfigGravarValor(ACBrSessao.CTe, "Timeout", ConfiguracaoSistema.acbr_timeout_nfe);//timeout 
                 ACBrCTe.ConfigGravar("");
 
@@ -384,8 +387,8 @@ namespace ACBrConfig
                 else
                     ACBrMDFe.ConfigGravarValor(ACBrLib.Core.ACBrSessao.MDFe, "Ambiente", TipoAmbiente.taProducao);
 
-                ACBrNFe.ConfigGravarValor(ACBrLib.Core.ACBrSessao.MDFe, "SSLType", "5");
-                ACBrCTe.ConfigGravarValor(ACBrSessao.MDFe, "Timeout", ConfiguracaoSistema.acbr_timeout_nfe);//timeout 
+                ACBrMDFe.ConfigGravarValor(ACBrLib.Core.ACBrSessao.MDFe, "SSLType", "5");
+                ACBrMDFe.ConfigGravarValor(ACBrSessao.MDFe, "Timeout", ConfiguracaoSistema.acbr_timeout_nfe);//timeout 
                 ACBrMDFe.ConfigGravar("");
 
                 try
@@ -402,7 +405,7 @@ namespace ACBrConfig
                                 ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "TipoInscricao", "1");
 
                             int codigoBancario = Convert.ToInt32(rmContaBancaria.codbanco);
-                            GetIndiceAcbr(codigoBancario);
+                            ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Banco, "IndiceACBr", GetIndiceAcbr(codigoBancario));
                             if (codigoBancario == 756)//SICOOB?
                                 ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "CodigoCedente", rmContaBancaria.codigo_cedente + rmContaBancaria.digito_cedente);
                             else
@@ -415,7 +418,7 @@ namespace ACBrConfig
                             ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "Complemento", UteisEmpresa.complemento);
                             ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "Logradouro", UteisEmpresa.Logradouro);
                             ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "Nome", UteisEmpresa.RazaoSocial);
-                            ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "NumeroRes", UteisEmpresa.Telefone);
+                            ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "NumeroRes", UteisEmpresa.Numero);
                             ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "Telefone", UteisEmpresa.Telefone);
                             ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "UF", UteisEmpresa.Estado);
                             ACBrBoleto.ConfigGravarValor(ACBrLib.Core.ACBrSessao.Cedente, "TipoCarteira", "1");
@@ -457,13 +460,13 @@ namespace ACBrConfig
             }
             finally
             {
-                ACBrNFe.Dispose();
+                ACBrNFe?.Dispose();
                 ACBrNFe = null;
-                ACBrCTe.Dispose();
+                ACBrCTe?.Dispose();
                 ACBrCTe = null;
-                ACBrMDFe.Dispose();
+                ACBrMDFe?.Dispose();
                 ACBrMDFe = null;
-                ACBrBoleto.Dispose();
+                ACBrBoleto?.Dispose();
                 ACBrBoleto = null;
 
             }
@@ -658,6 +661,8 @@ namespace ACBrConfig
                             return null;
                         }
 
+                        if (Status != "138")
+                            loop = false;
                     } //fim do while
 
                     string NSUAtualizar = UltNSU.ToString().PadLeft(15, '0');

@@ -9,7 +9,7 @@ namespace ACBrLib.Core
 {
     public enum ACBrSessao
     {
-        Principal, NFe, DFe, DANFE, Email, Emitente, CTe, MDFe, Cedente, Boleto, BoletoRemessa, SAT, PosPrinter
+        Principal, NFe, DFe, DANFE, Email, Emitente, CTe, MDFe, Cedente, Banco, Boleto, BoletoRemessa, SAT, PosPrinter
     }
 
     public abstract class ACBrLibBase : IDisposable
