@@ -95,6 +95,7 @@ namespace ACBrConfig
 			{
 				// trata os erros de foreign key de SQL
 				MessageBox.Show(x.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+				return false;
 			}
 			#endregion
 			return true;
@@ -108,7 +109,6 @@ namespace ACBrConfig
 		///</Sumary>
 		public Boolean GerarRemesa(Int32 IdContaBancaria, String CondicaoInTitulos, String Condicao)
 		{
-			boleto = new ACBrLib.Boleto.ACBrBoleto("", "");
 			ApagaArquivos();
 			DadosContaBancaria(IdContaBancaria);
 			if (rmContaBancaria.caminho_remessa == "") {
@@ -125,6 +125,7 @@ namespace ACBrConfig
 					return false;
 				}
 			}
+			boleto = new ACBrLib.Boleto.ACBrBoleto("", "");
 			boleto.LimparLista();
 			GeraCedente();
 			boleto.ConfigurarDados(ArquivoCedente);    // Carrega o Cedente
@@ -165,6 +166,7 @@ namespace ACBrConfig
 			{
 				// trata os erros de foreign key de SQL
 				MessageBox.Show(x.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+				return false;
 			}
 			finally
 			{
@@ -596,7 +598,10 @@ namespace ACBrConfig
 								else
 									msg = "Este boleto será baixado apos " + rmContaBancaria.baixar_boleto_dias.ToString() + " dias.";
 							}
-							writer.WriteLine("LocalPagamento= Pagável em qualquer agência bancária mesmo após o vencimento");
+							if (_codigoBanco == 1)
+								writer.WriteLine("LocalPagamento=PAGÁVEL EM QUALQUER BANCO");
+							else
+								writer.WriteLine("LocalPagamento= Pagável em qualquer agência bancária mesmo após o vencimento");
 							// trata as mensagens do sacado
 							if (rmContaBancaria.instrucao_1 != "")
 							{
@@ -676,6 +681,7 @@ namespace ACBrConfig
 			catch (Exception x)
 			{
 				MessageBox.Show(x.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+				throw;
 			}
 		}
 		private static Boolean LeSituacaoRetorno()
@@ -741,10 +747,10 @@ namespace ACBrConfig
         {
             try
             {
-                string indice = GetIndiceAcbr();
                 using (fs = File.Create(ArquivoCedente))
                 {
                     _codigoBanco = Convert.ToInt32(rmContaBancaria.codbanco);
+                    string indice = GetIndiceAcbr();
                     using (writer = new StreamWriter(fs))
                     {                        
                         writer.WriteLine("[Cedente]");
@@ -898,6 +904,7 @@ namespace ACBrConfig
 			POJOS.ContaPagarReceber rm = null;
 			try
 			{
+				rmDadosTitulo = null;
 				if (!UteisForms.IsInteiro(IdContaReceber))
 					return rm;
 				DB.ConexaoSql conexaoSQL = new DB.ConexaoSql();
@@ -988,7 +995,7 @@ namespace ACBrConfig
 		}
 		private static Int32 TotalTitulos(Int32 IdNfSaida)
 		{
-			String strSQL = "SELECT COUNT(*) AS qtde FROM conta_pagar_receber (NOLOCK) WHERE nf_saida_id = @nf_saida_id AND tipo_documento_id = 1 ";
+			String strSQL = "SELECT COUNT(*) AS qtde FROM conta_pagar_receber (NOLOCK) WHERE nf_saida_id = @nf_saida_id AND tipo_documento_id = 1 AND boleto_impresso = 'N' ";
 			Int32 total = 0;
 			try
 			{

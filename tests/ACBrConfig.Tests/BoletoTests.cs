@@ -107,12 +107,14 @@ namespace ACBrConfig.Tests
                         ? "06".PadRight(72) + DateTime.Today.ToString("ddMMyyyy") + "0000000000950" + "0000000000000" + "0000000000050"
                         : "03" + "".PadRight(30) + "Sacado nao encontrado".PadRight(40) + "00000000" + new string('0', 39)) + linhas[i].Substring(230);
             File.WriteAllLines(Path.Combine(pasta, "RET001.ret"), linhas);
+            Assert.True(new UtilBoleto().ImprimeBoleto(Conta("756", pasta), Titulos(), "I")); // outra conta usada antes do retorno
 
             using (var caixa = new Mensagens())
             {
                 Assert.True(new UtilBoleto().LeRetorno(pasta, "RET001.ret", true));
                 Assert.Equal("", caixa.Texto);
             }
+            Assert.Equal(banco == "237" ? "5" : "1", ACBrIniFile.Parse(File.ReadAllText(Ambiente.Arquivo("cedente.ini")))["Banco"]["IndiceACBr"]);
 
             int pago = Ids(condicao)[0];
             Assert.Equal(2, UtilBoleto.ListaBaixados.Count);
