@@ -1,6 +1,6 @@
 // Stand-in for ACBrLib's NF-e number voiding, DF-e distribution, e-mail and PDF export (ACBrLib.NFe.ACBrNFe:
 // Inutilizar, DistribuicaoDFePorUltNSU / PorNSU / PorChave, EnviarEmail, ImprimirPDF), written for this project from
-// its callers only (src/Cadastro/ACBrConfig/UteisNFeAcbr.cs). SEFAZ's side is in Sefaz.Dfe.cs; the e-mail goes out
+// its callers only (src/ACBrConfig/UteisNFeAcbr.cs). SEFAZ's side is in Sefaz.Dfe.cs; the e-mail goes out
 // for real through Mail/Smtp.cs; the PDF is a small real PDF 1.4 page holding the DANFE's text lines (Danfe.Texto).
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Stand-in for SEFAZ's number voiding (inutilização), the national DF-e distribution and the recipient's
 // manifestation events (a host that cannot be had); written for this project from its callers only
-// (src/Cadastro/ACBrConfig/UteisNFeAcbr.cs). State lives in SefazEstado's files:
+// (src/ACBrConfig/UteisNFeAcbr.cs). State lives in SefazEstado's files:
 //   inutilizacoes.ini  one section per voided range "<cUF><yy><CNPJ><mod><serie:000><ini:000000000><fim:000000000>":
 //                      CNPJ, mod, serie, ano, nNFIni, nNFFin, xJust, nProt, dhRecbto, XML (procInutNFe)
 //   eventos.ini        manifestations as "<tpEvento><key><nSeqEvento:00>" (layout in SefazEstado.cs)
