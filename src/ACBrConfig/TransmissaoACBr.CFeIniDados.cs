@@ -314,7 +314,7 @@ namespace ACBrConfig
                 ConexaoSql oCon = new ConexaoSql();
 
                 using (SqlConnection Conn = oCon.Open())
-                    rmDocumentoRererenciado = new NfSaidaDocumentosReferenciadosDAO(Conn).LocalizarRegistro(IdNotaFiscal);
+                    rmDocumentoReferenciado = new NfSaidaDocumentosReferenciadosDAO(Conn).LocalizarRegistro(IdNotaFiscal);
 
                 oCon.Close();
             }

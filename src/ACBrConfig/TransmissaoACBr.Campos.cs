@@ -18,7 +18,7 @@ namespace ACBrConfig
 
         private static POJOS.NfSaida rmNotaFiscal;
         private static POJOS.Pessoa rmDestinatario;
-        private static POJOS.NfSaidaDocumentosReferenciados rmDocumentoRererenciado;
+        private static POJOS.NfSaidaDocumentosReferenciados rmDocumentoReferenciado;
         private static POJOS.Fatura rmFatura;
 
         private string chaveGerada = "";

@@ -171,7 +171,7 @@ namespace ACBrConfig
 
                         UteisForms.ArquivoLog(ArquivoMensagem, "apos xMotivo.Length  - NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " ChaveNfe :" + retChave + " - buscar:" + looking_for);
 
-                        String numeroNfeDuplicada;
+                        String anoMesNfeDuplicada;
                         if (!UteisForms.IsNumeric(retChave))
                         {
                             UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " chave invalida:" + retChave + " - buscar:" + looking_for + " Motivo:" + xMotivo);
@@ -193,15 +193,15 @@ namespace ACBrConfig
                             return result;
                         }
 
-                        numeroNfeDuplicada = retChave.Substring(2, 4);
-                        String anoMesAtual = UteisForms.DataServidor().Year.ToString().Substring(2, 2);
+                        anoMesNfeDuplicada = retChave.Substring(2, 4);
+                        String anoAtual = UteisForms.DataServidor().Year.ToString().Substring(2, 2);
                         String mesAtual = UteisForms.DataServidor().Month.ToString().PadLeft(2, '0');
 
                         if (rmNotaFiscal.numero_nota == 1)
                         {//Se não emitir uma nota com o número1, a Sefaz emite 
                             if (Tipo != "C")
                             {
-                                MessageBox.Show("Erro 539 - Numeração de Nota: " + rmNotaFiscal.numero_nota.ToString() + " já emitida em (AA/MM) : " + numeroNfeDuplicada +
+                                MessageBox.Show("Erro 539 - Numeração de Nota: " + rmNotaFiscal.numero_nota.ToString() + " já emitida em (AA/MM) : " + anoMesNfeDuplicada +
                                     "\nFavor não emitir esta nota em Contingência.\nEntre em Contato com o Suporte Técnico.", "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 
                                 result.Sucesso = false;
@@ -210,25 +210,25 @@ namespace ACBrConfig
                             }
                             else
                             {
-                                AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cstat + " - já emitida em : " + numeroNfeDuplicada + xMotivo, rmNfSaidaDAO, Tran);
+                                AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cstat + " - já emitida em : " + anoMesNfeDuplicada + xMotivo, rmNfSaidaDAO, Tran);
                                 UteisForms.ArquivoLog(ArquivoNotasErroDuplicidade, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + retChave);
-                                UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " já emitida em (AA/MM) : " + numeroNfeDuplicada + " - " + retChave);
+                                UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " já emitida em (AA/MM) : " + anoMesNfeDuplicada + " - " + retChave);
                             }
                         }
-                        if (numeroNfeDuplicada != (anoMesAtual + mesAtual))
+                        if (anoMesNfeDuplicada != (anoAtual + mesAtual))
                         {
                             if (Tipo != "C")
                             {
-                                MessageBox.Show("Erro 539 - Numeração de Nota: " + rmNotaFiscal.numero_nota.ToString() + " já emitida em (AA/MM) : " + numeroNfeDuplicada +
+                                MessageBox.Show("Erro 539 - Numeração de Nota: " + rmNotaFiscal.numero_nota.ToString() + " já emitida em (AA/MM) : " + anoMesNfeDuplicada +
                                     "\nFavor não emitir esta nota em Contingência.\nEntre em Contato com o Suporte Técnico.", "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                 result.Sucesso = false;
                                 return result;
                             }
                             else
                             {
-                                AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cstat + " - já emitida em : " + numeroNfeDuplicada + xMotivo, rmNfSaidaDAO, Tran);
+                                AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cstat + " - já emitida em : " + anoMesNfeDuplicada + xMotivo, rmNfSaidaDAO, Tran);
                                 UteisForms.ArquivoLog(ArquivoNotasErroDuplicidade, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + retChave);
-                                UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " já emitida em (AA/MM) : " + numeroNfeDuplicada + " - " + retChave);
+                                UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " já emitida em (AA/MM) : " + anoMesNfeDuplicada + " - " + retChave);
                             }
                         }
                         //nova consulta pela chave (pode ter uma nota cancelada)
@@ -383,8 +383,8 @@ namespace ACBrConfig
 
                             if (retIni[qtd_campos]["cStat"] != "100")
                             {
-                                String xMotivo = retIni[qtd_campos]["cStat"];
-                                String Msgcstat = retIni[qtd_campos]["xMotivo"];
+                                String cStat = retIni[qtd_campos]["cStat"];
+                                String xMotivo = retIni[qtd_campos]["xMotivo"];
 
                                 if (retIni[qtd_campos]["cStat"] == "539")
                                 {
@@ -393,22 +393,22 @@ namespace ACBrConfig
                                     retProtocolo = retIni[2]["nProt"];
 
                                     string looking_for = "na Chave de Acesso";
-                                    int where = Msgcstat.IndexOf(looking_for);
+                                    int where = xMotivo.IndexOf(looking_for);
 
-                                    UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : cstat 539 - antes  xMotivo.Length  = " + Msgcstat.Length);
-                                    UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : cstat 539 - antes  xMotivo = " + Msgcstat);
+                                    UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : cstat 539 - antes  xMotivo.Length  = " + xMotivo.Length);
+                                    UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : cstat 539 - antes  xMotivo = " + xMotivo);
 
-                                    if (Msgcstat.Length > where + looking_for.Length + 2)
+                                    if (xMotivo.Length > where + looking_for.Length + 2)
                                     {
-                                        int diferenca = Msgcstat.Length - (where + looking_for.Length);
-                                        retChave = Msgcstat.Substring(where + looking_for.Length, diferenca);
+                                        int diferenca = xMotivo.Length - (where + looking_for.Length);
+                                        retChave = xMotivo.Substring(where + looking_for.Length, diferenca);
                                         retChave = UteisForms.SoNumeros(retChave); //pega o final da string
                                         retChave = retChave.Length >= 44 ? retChave.Substring(0, 44) : "";
                                     }
 
                                     if (!UteisForms.IsNumeric(retChave))
                                     {
-                                        UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " chave invalida:" + retChave + " - buscar:" + looking_for + " Motivo:" + Msgcstat);
+                                        UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " chave invalida:" + retChave + " - buscar:" + looking_for + " Motivo:" + xMotivo);
                                         retChave = "";
                                     }
 
@@ -423,24 +423,24 @@ namespace ACBrConfig
                                     retNRecibo = retIni[1]["nRec"];
 
                                     XMLAutorizado = UteisForms.LerArquivoTXT("");
-                                    MessageBox.Show("Erro na emissão da Nota ! \n" + xMotivo + " - " + Msgcstat, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                    MessageBox.Show("Erro na emissão da Nota ! \n" + cStat + " - " + xMotivo, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 
                                     break;
                                 }
                                 else // outros status errados
                                 {
-                                    String Msgcstat2 = "Erro na emissão da Nota ! \n" + xMotivo + " - " + Msgcstat;
+                                    String Msgcstat = "Erro na emissão da Nota ! \n" + cStat + " - " + xMotivo;
                                     if (Tipo == "C") //contingencia
                                     {
-                                        AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, xMotivo + " - " + Msgcstat, rmNfSaidaDAO, Tran);
-                                        UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat2); ;
+                                        AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cStat + " - " + xMotivo, rmNfSaidaDAO, Tran);
+                                        UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat); ;
                                         result.Sucesso = true;
 
                                         return result;
                                     }
                                     else
                                     {
-                                        MessageBox.Show(Msgcstat2, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                        MessageBox.Show(Msgcstat, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                         return result;
                                     }
                                 }

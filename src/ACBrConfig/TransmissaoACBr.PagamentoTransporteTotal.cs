@@ -162,21 +162,21 @@ namespace ACBrConfig
                     if (pagamentoNfSaida.Cartao == "S")
                     {
                         buscaDadosCartao(IdNotaFiscal, pagamentoNfSaida.forma_pagamento_id);
-                        string vBaixaAc = "";
+                        string tBand = "";
                         if (rmDadosCartao != null)
                         {
                             _vendaIni[_sessaoPagamento]["tpIntegra"] = "2";
                             _vendaIni[_sessaoPagamento]["CNPJ"] = rmDadosCartao.Cnpj;
-                            if (rmDadosCartao.bandeira_nfe_id < 28) { vBaixaAc = rmDadosCartao.bandeira_nfe_id.ToString().PadLeft(2, '0'); }
-                            else { vBaixaAc = "99"; }
-                            _vendaIni[_sessaoPagamento]["tBand"] = vBaixaAc;
+                            if (rmDadosCartao.bandeira_nfe_id < 28) { tBand = rmDadosCartao.bandeira_nfe_id.ToString().PadLeft(2, '0'); }
+                            else { tBand = "99"; }
+                            _vendaIni[_sessaoPagamento]["tBand"] = tBand;
                             _vendaIni[_sessaoPagamento]["cAut"] = rmDadosCartao.Nsu;
                         }
                         else
                         {
                             _vendaIni[_sessaoPagamento]["tpIntegra"] = "2";
-                            vBaixaAc = "99";
-                            _vendaIni[_sessaoPagamento]["tBand"] = vBaixaAc;
+                            tBand = "99";
+                            _vendaIni[_sessaoPagamento]["tBand"] = tBand;
                             _vendaIni[_sessaoPagamento]["cAut"] = "000000";
                         }
                     }

@@ -745,7 +745,7 @@ namespace ACBrConfig
             }
             string vSimples;
             vSimples = "";
-            string vObsMargemReduzida;
+            string vObsIpiDevolvido;
             if (POJOS.ConfiguracaoSistema.TipoEmpresa == "2")
             {
                 if (vPartilhaICMS == "S")
@@ -774,11 +774,11 @@ namespace ACBrConfig
             {
                 infoNota = infoNota + ";" + UTEIS.UteisForms.removeCaracteresEspeciais(POJOS.ConfiguracaoSistema.texto_reducao_base_calculo_icms);
             }
-            vObsMargemReduzida = "";
+            vObsIpiDevolvido = "";
             if (TotalIpiDevol > 0)
             {
-                vObsMargemReduzida = "IPI Devolvido R$: " + TotalIpiDevol.ToString("###,##0.00");
-                infoNota = infoNota + ";" + vObsMargemReduzida;
+                vObsIpiDevolvido = "IPI Devolvido R$: " + TotalIpiDevol.ToString("###,##0.00");
+                infoNota = infoNota + ";" + vObsIpiDevolvido;
             }
             infoNota = infoNota + ";" + UTEIS.UteisForms.removeCaracteresEspeciais(rmNotaFiscal.observacao);
             _vendaIni["DadosAdicionais"]["Complemento"] = infoNota;

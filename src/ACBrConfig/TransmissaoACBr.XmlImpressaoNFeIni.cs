@@ -422,9 +422,9 @@ namespace ACBrConfig
         {
             using (SqlConnection SQLConn = new ConexaoSql().Open())
             {
-                List<NfSaidaDocumentosReferenciados> TestDoc = new NfSaidaDocumentosReferenciadosDAO(SQLConn).TodosRegistros(" WHERE nf_saida_id = " + IdNotaFiscal.ToString());
+                List<NfSaidaDocumentosReferenciados> listaDocumentos = new NfSaidaDocumentosReferenciadosDAO(SQLConn).TodosRegistros(" WHERE nf_saida_id = " + IdNotaFiscal.ToString());
                 int ContDoc = 0;
-                foreach (NfSaidaDocumentosReferenciados Dados in TestDoc)
+                foreach (NfSaidaDocumentosReferenciados Dados in listaDocumentos)
                 {
                     ContDoc++;
                     if (Dados != null)
@@ -503,14 +503,14 @@ namespace ACBrConfig
             string indFinal_B25a = "";
             string versao = "4.00";
 
-            string indPag_741 = "";
+            string indPag = "";
 
             if (rmNotaFiscal.Tipo == "E")
                 TpNF = "0";
             else
                 TpNF = "1";
 
-            indPag_741 = "0";
+            indPag = "0";
             string indPres_B25b = "9";
 
             if (rmNotaFiscal.Estado == "EX")
@@ -556,7 +556,7 @@ namespace ACBrConfig
             _vendaIni["Identificacao"]["cNF"] = Convert.ToString(codigoNumerico);
             _vendaIni["Identificacao"]["versao"] = versao;
             _vendaIni["Identificacao"]["natOp"] = rmNotaFiscal.nome_natureza;
-            _vendaIni["Identificacao"]["indPag"] = indPag_741;
+            _vendaIni["Identificacao"]["indPag"] = indPag;
             _vendaIni["Identificacao"]["mod"] =  rmNotaFiscal.modelo;
             _vendaIni["Identificacao"]["serie"] = rmNotaFiscal.serie;
             _vendaIni["Identificacao"]["nNF"] = rmNotaFiscal.numero_nota.ToString();

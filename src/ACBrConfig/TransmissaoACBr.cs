@@ -247,14 +247,14 @@ namespace ACBrConfig
                 string _codStatus = "";
                 string _strMotivo = "";
                 string protocolo = "";
-                ACBrLib.Core.ACBrIniFile r0 = ACBrLib.Core.ACBrIniFile.Parse(Resposta);
+                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(Resposta);
 
-                _codStatus = (r0[0])["CStat"];
-                _strMotivo = (r0[0])["XMotivo"];
+                _codStatus = (ini[0])["CStat"];
+                _strMotivo = (ini[0])["XMotivo"];
 
                 if (_codStatus == "100")
                 {
-                    protocolo = (r0[0])["NProt"];
+                    protocolo = (ini[0])["NProt"];
                 }
 
                 vDadoNFeRetorno = new DadoNFeRetorno();
@@ -262,9 +262,9 @@ namespace ACBrConfig
                 vDadoNFeRetorno.Motivo = _strMotivo;
                 vDadoNFeRetorno.protocolo = protocolo;
             }
-            catch (Exception e54)
+            catch (Exception erro)
             {
-                MessageBox.Show(e54.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(erro.Message, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -309,10 +309,10 @@ namespace ACBrConfig
             try
             {
                 SAT.Inicializar();
-                ACBrLib.Sat.ConsultarSatResposta e = SAT.ConsultarSAT();
+                ACBrLib.Sat.ConsultarSatResposta respostaSat = SAT.ConsultarSAT();
 
                 ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(
-                   new RetornoEventArgs() { Sucesso = false, Retorno = e.Resposta }.Retorno);
+                   new RetornoEventArgs() { Sucesso = false, Retorno = respostaSat.Resposta }.Retorno);
 
                 if ((ini[0])["CodigoDeRetorno"] != "8000")
                 {
@@ -383,9 +383,9 @@ namespace ACBrConfig
 
 
             }
-            catch (Exception dne)
+            catch (Exception erro)
             {
-                MessageBox.Show(dne.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(erro.Message, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return vDadoNFeRetornoMetodo;
             }
 
@@ -400,20 +400,20 @@ namespace ACBrConfig
             {
                 string cFeIni = ToCFeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, rmNfSaidaDAO).ToString();
 
-                ACBrLib.Sat.EnvioResposta r1 = SAT.CriarEnviarCFe(cFeIni);
+                ACBrLib.Sat.EnvioResposta respostaSat = SAT.CriarEnviarCFe(cFeIni);
 
-                RetornoEventArgs retorno = new RetornoEventArgs() { Sucesso = false, Retorno = r1.Resposta };
+                RetornoEventArgs retorno = new RetornoEventArgs() { Sucesso = false, Retorno = respostaSat.Resposta };
 
                 ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(retorno.Retorno);
 
-                if (r1.CodigoDeRetorno != 6000)
+                if (respostaSat.CodigoDeRetorno != 6000)
                 {
                     MessageBox.Show("Erro na emissão do SAT ! \n" + RetornaMensagemSATPorCodigo(Convert.ToInt32((ini["ENVIO"])["CodigoDeRetorno"])), "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return retorno;
                 }
                 else
                 {
-                    string end = ((ACBrLib.Sat.SatRespostaBase)(r1)).Arquivo;
+                    string end = ((ACBrLib.Sat.SatRespostaBase)(respostaSat)).Arquivo;
                     string chave = UTEIS.UteisForms.RetornaNomeArquivoPathInteiro(end).Replace(".xml", "").Replace("AD", "");
 
                     XMLAutorizado = UTEIS.UteisForms.LerArquivoTXT(end);

@@ -1143,25 +1143,25 @@ namespace ACBrConfig
 									{
 										registro = registro + 1;
 										int Tamanho = nossoNumero.Length;
-										String substr = nossoNumero.Substring(1, Tamanho - 1);
+										String idTitulo = nossoNumero.Substring(1, Tamanho - 1);
 										DateTime _dataCredito = Convert.ToDateTime(dataPagamento);
 										DateTime dataInicioCobranca = UteisForms.DataServidor().AddDays(-90);
 										String dataDoVencimento = "";
 										
 										Int32 codigoBanco = Convert.ToInt32(rmContaBancaria.codbanco);
 										if (codigoBanco == 237)
-											substr = substr.Substring(4, 6);
+											idTitulo = idTitulo.Substring(4, 6);
 										if (codigoBanco == 33)
-											substr = substr.Substring(0, 11);
+											idTitulo = idTitulo.Substring(0, 11);
 										//caso valorRecebido for maior que zero considera baixado
 										if (_dataCredito > dataInicioCobranca && valorRecebido != "0")
 										{
 											if (TipoRetorno == true)
 											{
-												BaixaTitulo(Convert.ToDecimal(valorRecebido), Convert.ToDecimal(valorDesconto), Convert.ToDecimal(valorJuros), substr, Convert.ToDateTime(dataPagamento), nome, numeroDocumento);
+												BaixaTitulo(Convert.ToDecimal(valorRecebido), Convert.ToDecimal(valorDesconto), Convert.ToDecimal(valorJuros), idTitulo, Convert.ToDateTime(dataPagamento), nome, numeroDocumento);
 											}
 										}
-										DadosTitulo(substr);
+										DadosTitulo(idTitulo);
 										if (rmDadosTitulo != null)
 										{
 											if (nome.Trim() == "")
@@ -1177,7 +1177,7 @@ namespace ACBrConfig
 										rmBaixaTituloAutomatico.IdBoleto = registro - 1;
 										rmBaixaTituloAutomatico.sacadoNome = nome;
 										rmBaixaTituloAutomatico.sacadoCNPJCPF = cpfCnpj;
-										rmBaixaTituloAutomatico.NossoNumero = substr.ToString();
+										rmBaixaTituloAutomatico.NossoNumero = idTitulo.ToString();
 										rmBaixaTituloAutomatico.NumeroDocumento = numeroDocumento;
 										if (dataPagamento.ToString() == "30/12/1899")
 											dataPagamento = ""; /// so compativeis caso de nao pagamento
@@ -1201,11 +1201,11 @@ namespace ACBrConfig
 									{
 										registro = registro + 1;
 										int Tamanho = nossoNumero.Length;
-										String substr = nossoNumero.Substring(1, Tamanho - 1);
+										String idTitulo = nossoNumero.Substring(1, Tamanho - 1);
 										DateTime _dataCredito = Convert.ToDateTime(dataPagamento);
 										DateTime dataInicioCobranca = UteisForms.DataServidor().AddDays(-90);
 										String dataDoVencimento = "";
-										DadosTitulo(substr);
+										DadosTitulo(idTitulo);
 										if (rmDadosTitulo != null)
 										{
 											if (nome.Trim() == "")
@@ -1221,7 +1221,7 @@ namespace ACBrConfig
 										rmBaixaTituloAutomatico.IdBoleto = registro - 1;
 										rmBaixaTituloAutomatico.sacadoNome = nome;
 										rmBaixaTituloAutomatico.sacadoCNPJCPF = cpfCnpj;
-										rmBaixaTituloAutomatico.NossoNumero = substr.ToString();
+										rmBaixaTituloAutomatico.NossoNumero = idTitulo.ToString();
 										rmBaixaTituloAutomatico.NumeroDocumento = numeroDocumento;
 										if (dataPagamento.ToString() == "30/12/1899")
 											dataPagamento = ""; /// so compativeis caso de nao pagamento
