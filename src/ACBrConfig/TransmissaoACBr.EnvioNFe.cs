@@ -23,7 +23,7 @@ namespace ACBrConfig
             POJOS.ConfigFrenteCaixa.StatusSefazRetorno = 0;
 
 
-            String strINI = ToNFCeIni(Tran, rmNfSaidaDAO, IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, Tipo).ToString();
+            String strINI = ToNFCeIni(Tran, rmNfSaidaDAO, IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, Tipo);
             NFe.LimparLista();
             string _Status = "";
             NFe.CarregarINI(strINI);
@@ -53,7 +53,7 @@ namespace ACBrConfig
                 result = new RetornoEventArgs();
                 result.Sucesso = false;
 
-                String xml = NFe.ObterXml(0).ToString();
+                String xml = NFe.ObterXml(0);
 
                 NFe.GravarXml(0, "", ""); //salva o XML de envio
                 atualizaXMLEnvio(IdNotaFiscal, xml, rmNfSaidaDAO, Tran);
@@ -75,7 +75,7 @@ namespace ACBrConfig
             NFe.Validar();
             
             UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : após NFe.Assinar()  idNota: " + IdNotaFiscal.ToString());
-            String xmlenvio = NFe.ObterXml(0).ToString();
+            String xmlenvio = NFe.ObterXml(0);
 
             UteisForms.ArquivoLog(ArquivoMensagem, "TransmitirACBr : após xmlenvio  " + xmlenvio);
 
@@ -143,7 +143,7 @@ namespace ACBrConfig
                             POJOS.ConfigRetaguarda.UltimocStat = "301";
                             AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, Convert.ToInt32(cstat), cstat + " - " + xMotivo, rmNfSaidaDAO, Tran);
 
-                            UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat); ;
+                            UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat);
                             result.Sucesso = true;
 
                             return result;
@@ -180,7 +180,7 @@ namespace ACBrConfig
                             if (Tipo == "C") //contingencia
                             {
                                 AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cstat + " - " + xMotivo, rmNfSaidaDAO, Tran);
-                                UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat); ;
+                                UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat);
                                 result.Sucesso = true;
 
                                 return result;
@@ -188,7 +188,7 @@ namespace ACBrConfig
                             else
                                 result.Sucesso = false;
 
-                            UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat); ;
+                            UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat);
 
                             return result;
                         }
@@ -271,7 +271,7 @@ namespace ACBrConfig
                         if (Tipo == "C") //contingencia
                         {
                             AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cstat + " - " + xMotivo, rmNfSaidaDAO, Tran);
-                            UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat); ;
+                            UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat);
                             result.Sucesso = true;
 
                             return result;
@@ -287,7 +287,7 @@ namespace ACBrConfig
                 {
                     retChave = retIni[1]["chDFe"];
                     retProtocolo = retIni[1]["nProt"];
-                    XMLAutorizado = NFe.ObterXml(0).ToString();
+                    XMLAutorizado = NFe.ObterXml(0);
                 }
             }
             else //ASSINCRONO
@@ -341,9 +341,6 @@ namespace ACBrConfig
 
                                     retChave = retIni[1]["chDFe"];
                                     UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " apos consultar chave");
-
-                                    var _cstat = retIni[1]["cStat"];
-                                    var _xMotivo = retIni[1]["xMotivo"];
 
                                     XMLAutorizado = UteisForms.LerArquivoTXT(Application.StartupPath + "\\XML_VENDAS\\NFe\\" + UteisEmpresa.Cnpj + "\\NFe\\" + retChave + "-nfe.xml");
                                     retProtocolo = retIni[1]["nProt"];
@@ -433,7 +430,7 @@ namespace ACBrConfig
                                     if (Tipo == "C") //contingencia
                                     {
                                         AtualizarNfeErro2(rmNotaFiscal.nf_saida_id, 2, cStat + " - " + xMotivo, rmNfSaidaDAO, Tran);
-                                        UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat); ;
+                                        UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " " + Msgcstat);
                                         result.Sucesso = true;
 
                                         return result;
@@ -447,7 +444,7 @@ namespace ACBrConfig
                             }
                             else
                             {
-                                XMLAutorizado = NFe.ObterXml(0).ToString();
+                                XMLAutorizado = NFe.ObterXml(0);
 
                                 retChave = retIni[1]["ChaveDFe"];
                                 retProtocolo = retIni[1]["Protocolo"];
@@ -460,7 +457,7 @@ namespace ACBrConfig
                 catch (Exception e)
                 {
                     String msg = "Ocorreu um Erro durante a transmissão da nota !\n" + e.Message;
-                    UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " - EXCESSAO: " + e.Message); ;
+                    UteisForms.ArquivoLog(ArquivoMensagem, "NfSaidaId: " + rmNotaFiscal.nf_saida_id.ToString() + " - EXCESSAO: " + e.Message);
                     MessageBox.Show(msg, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     result.Sucesso = false;
                     return result;
@@ -540,7 +537,7 @@ namespace ACBrConfig
 
             NFe.LimparLista();
             String strINI = ToNFCeIni(Tran, rmNfSaidaDAO, IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar,
-                                       Tipo).ToString();
+                                       Tipo);
             NFe.LimparLista();
             NFe.CarregarXML(XmlEnvio);
 
@@ -566,9 +563,6 @@ namespace ACBrConfig
                     if (retIni[1]["cStat"] == "100")
                     {
                         retChave = retIni[1]["chDFe"];
-
-                        var _cstat = retIni[1]["cStat"];
-                        var _xMotivo = retIni[1]["xMotivo"];
 
                         XMLAutorizado = UteisForms.LerArquivoTXT(Application.StartupPath + "\\XML_VENDAS\\NFe\\" + UteisEmpresa.Cnpj + "\\NFe\\" + retChave + "-nfe.xml");
                         XMLAutorizado = retIni[1]["XML"];

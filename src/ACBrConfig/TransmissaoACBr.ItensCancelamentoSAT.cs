@@ -31,11 +31,9 @@ namespace ACBrConfig
                         cEAN = rmItens.EAN;
                     else
                         cEAN = "";
-                    if (cEAN != "")
-                        cEAN = cEAN;
-                    else
+                    if (cEAN == "")
                         cEAN = "SEM GTIN";
-                    string strProduto = "Produto" + string.Format("{0:000}", i + 1); ;
+                    string strProduto = "Produto" + string.Format("{0:000}", i + 1);
                     string strICMS = "ICMS" + string.Format("{0:000}", i + 1);
                     string strPIS = "PIS" + string.Format("{0:000}", i + 1);
                     string strCOFINS = "COFINS" + string.Format("{0:000}", i + 1);
@@ -296,7 +294,7 @@ namespace ACBrConfig
                             _vendaIni[strICMSUFDEST]["vICMSUFRemet"] = rmItens.valor_icms_rem.ToString("N2");
                             _vendaIni[strICMSUFDEST]["pFCPUFDest"] = rmItens.aliquota_FCP.ToString("N2");
                             _vendaIni[strICMSUFDEST]["vFCPUFDest"] = rmItens.vFCPUFDest.ToString("N2");
-                            _vendaIni[strICMSUFDEST]["vBCFCPUFDest"] = (rmItens.valor_total - rmItens.valor_desconto).ToString("N2"); ;
+                            _vendaIni[strICMSUFDEST]["vBCFCPUFDest"] = (rmItens.valor_total - rmItens.valor_desconto).ToString("N2");
                             PartilhaICMS = "S";
                         }
                     }
@@ -424,7 +422,7 @@ namespace ACBrConfig
             SAT.Inicializar();
             try
             {
-                var respostaSat = SAT.CancelarCFe(arquivoCanceladoSat.ToString());
+                var respostaSat = SAT.CancelarCFe(arquivoCanceladoSat);
 
                 retorno.Retorno = respostaSat.Resposta;
                 retorno.Sucesso = false;

@@ -71,8 +71,7 @@ namespace ACBrConfig
                 string searchPattern = "*" + nota + "*nfe.xml";
                 foreach (var item in Directory.GetFiles(caminho, searchPattern, SearchOption.AllDirectories))
                 {
-                    FileInfo ficheiro = new FileInfo(item);
-                    if ((File.Exists(item)))
+                    if (File.Exists(item))
                     {
                         string retornoArquivo = UteisForms.LerArquivoTXT(item);
                         if (retornoArquivo.Contains("Autorizado o uso da NF-e"))
@@ -82,7 +81,6 @@ namespace ACBrConfig
                             string chaveObtida = caminho.Substring(caminho.Length - 52, 44);
                             ret = new RetornoRecuperarXml();
                             ret.xml = retornoArquivo;
-                            int TamXML = caminho.Length;
                             ret.chaveNfe = chaveObtida;
                             return ret;
                         }
@@ -92,7 +90,6 @@ namespace ACBrConfig
                             string chaveObtida = caminho.Substring(caminho.Length - 52, 44);
                             ret = new RetornoRecuperarXml();
                             ret.xml = "";
-                            int TamXML = caminho.Length;
                             ret.chaveNfe = chaveObtida;
 
                         }
@@ -121,7 +118,7 @@ namespace ACBrConfig
             string chaveSefaz = chave;
             string cStat = "";
             string xMotivo = "";
-            if (chaveSefaz.ToString() == "")
+            if (chaveSefaz == "")
             {
                 UteisForms.ArquivoLog(ArquivoMensagem, "RecuperarXml IdNfSaida: " + IdNotaFiscal.ToString() + " sem Chave: " + chaveSefaz);
                 return retorno;
@@ -131,9 +128,9 @@ namespace ACBrConfig
             {
 
                 TransmissaoACBr transmissaoACBr = new TransmissaoACBr();
-                if (chaveSefaz.ToString() != "")
+                if (chaveSefaz != "")
                 {
-                    DadoNFeRetorno consulta = transmissaoACBr.ConsultaChave(chaveSefaz.ToString());
+                    DadoNFeRetorno consulta = transmissaoACBr.ConsultaChave(chaveSefaz);
                     if (consulta != null)
                     {
                         cStat = consulta.cStat;
@@ -313,7 +310,7 @@ namespace ACBrConfig
             _vendaIni["Emitente"]["Cidade"] = UteisForms.removeCaracteresEspeciais(UteisEmpresa.Cidade);
             _vendaIni["Emitente"]["UF"] = UteisEmpresa.Estado;
 
-            if (rmNotaFiscal.modelo.ToString() == "55")
+            if (rmNotaFiscal.modelo == "55")
             {
                 DadosDestinatario(rmNotaFiscal.pessoa_id);
                 DadosDoDestinatario();
@@ -353,7 +350,7 @@ namespace ACBrConfig
             // Pagamento
             DadosDoPagamento(IdNotaFiscal);
 
-            if (rmNotaFiscal.modelo.ToString() == "55")
+            if (rmNotaFiscal.modelo == "55")
             {
                 // Transporte
                 DadosTransporte(IdNotaFiscal);

@@ -154,30 +154,27 @@ namespace ACBrConfig
 
                 ACBrLib.Core.ACBrIniFile infEventoIni = new ACBrLib.Core.ACBrIniFile();
 
-                (infEventoIni["EVENTO001"])["cOrgao"] = UTEIS.UteisEmpresa.CodigoUf.ToString();
-                (infEventoIni["EVENTO001"])["CNPJ"] = UTEIS.UteisEmpresa.Cnpj;
-                (infEventoIni["EVENTO001"])["chNFe"] = Chave;
-                (infEventoIni["EVENTO001"])["dhEvento"] = vDataConsulta;
-                (infEventoIni["EVENTO001"])["tpEvento"] = "110110";
-                (infEventoIni["EVENTO001"])["nSeqEvento"] = Sequencia.ToString();
-                (infEventoIni["EVENTO001"])["versaoEvento"] = "1.00";
-                (infEventoIni["EVENTO001"])["xCorrecao"] = Correcao;
+                infEventoIni["EVENTO001"]["cOrgao"] = UTEIS.UteisEmpresa.CodigoUf.ToString();
+                infEventoIni["EVENTO001"]["CNPJ"] = UTEIS.UteisEmpresa.Cnpj;
+                infEventoIni["EVENTO001"]["chNFe"] = Chave;
+                infEventoIni["EVENTO001"]["dhEvento"] = vDataConsulta;
+                infEventoIni["EVENTO001"]["tpEvento"] = "110110";
+                infEventoIni["EVENTO001"]["nSeqEvento"] = Sequencia.ToString();
+                infEventoIni["EVENTO001"]["versaoEvento"] = "1.00";
+                infEventoIni["EVENTO001"]["xCorrecao"] = Correcao;
 
                 NFe.CarregarEventoINI(infEventoIni.ToString());
  
-                RetornoEventArgs retorno = new RetornoEventArgs();
-
-                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(
-                   new RetornoEventArgs() { Sucesso = false, Retorno = NFe.EnviarEvento(1) }.Retorno);
+                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(NFe.EnviarEvento(1));
 
                 string _strMotivo = "";
                 string protocolo = "";
                 string _codStatus = "135";
 
-                if ((ini[1])["CStat"] != "135")
+                if (ini[1]["CStat"] != "135")
                 {
-                    _codStatus = (ini[1])["CStat"];
-                    _strMotivo = (ini[1])["XMotivo"];
+                    _codStatus = ini[1]["CStat"];
+                    _strMotivo = ini[1]["XMotivo"];
 
                     MessageBox.Show("Erro ! \n" + _codStatus + " - " + _strMotivo, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return null;
@@ -185,8 +182,8 @@ namespace ACBrConfig
 
 
 
-                protocolo = (ini[1])["nProt"];
-                string _xml_evento = (ini[1])["XML"];
+                protocolo = ini[1]["nProt"];
+                string _xml_evento = ini[1]["XML"];
 
                 vDadoNFeRetorno = new DadoNFeRetorno();
                 vDadoNFeRetorno.recibo = _strMotivo;
@@ -249,12 +246,12 @@ namespace ACBrConfig
                 string protocolo = "";
                 ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(Resposta);
 
-                _codStatus = (ini[0])["CStat"];
-                _strMotivo = (ini[0])["XMotivo"];
+                _codStatus = ini[0]["CStat"];
+                _strMotivo = ini[0]["XMotivo"];
 
                 if (_codStatus == "100")
                 {
-                    protocolo = (ini[0])["NProt"];
+                    protocolo = ini[0]["NProt"];
                 }
 
                 vDadoNFeRetorno = new DadoNFeRetorno();
@@ -283,10 +280,9 @@ namespace ACBrConfig
             {
                 NFe = new ACBrLib.NFe.ACBrNFe("", "");
 
-                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(
-                    new RetornoEventArgs() { Sucesso = false, Retorno = NFe.StatusServico() }.Retorno);
+                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(NFe.StatusServico());
 
-                return (ini[0])["XMotivo"];
+                return ini[0]["XMotivo"];
             }
             catch (Exception)
             {
@@ -311,12 +307,11 @@ namespace ACBrConfig
                 SAT.Inicializar();
                 ACBrLib.Sat.ConsultarSatResposta respostaSat = SAT.ConsultarSAT();
 
-                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(
-                   new RetornoEventArgs() { Sucesso = false, Retorno = respostaSat.Resposta }.Retorno);
+                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(respostaSat.Resposta);
 
-                if ((ini[0])["CodigoDeRetorno"] != "8000")
+                if (ini[0]["CodigoDeRetorno"] != "8000")
                 {
-                    MessageBox.Show("Erro na comunicação com o SAT ! \n" + RetornaMensagemSATPorCodigo(Convert.ToInt32((ini[0])["CodigoDeRetorno"])), "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Erro na comunicação com o SAT ! \n" + RetornaMensagemSATPorCodigo(Convert.ToInt32(ini[0]["CodigoDeRetorno"])), "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
                 else
@@ -337,32 +332,29 @@ namespace ACBrConfig
         private DadoNFeRetorno CancelaNFe_ACBr(string eChave, string aJustificativa, string eCNPJ, string xml_origem, string modelo)
         {
             DadoNFeRetorno vDadoNFeRetornoMetodo = null;
-            RetornoEventArgs vRetorno = new RetornoEventArgs();
 
             try
             {
                 NFe.LimparLista();
                 NFe.LimparListaEventos();
  
-                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(
-                    new RetornoEventArgs() { Sucesso = false, Retorno = NFe.Cancelar(eChave, aJustificativa, eCNPJ, 1) }.Retorno);
+                ACBrLib.Core.ACBrIniFile ini = ACBrLib.Core.ACBrIniFile.Parse(NFe.Cancelar(eChave, aJustificativa, eCNPJ, 1));
 
                 string _strMotivo = "";
                 string protocolo = "";
                 string _codStatus = "135";
 
-                if ((ini[0])["CStat"] != "135")
+                if (ini[0]["CStat"] != "135")
                 {
-                    _codStatus = (ini[0])["CStat"];
-                    _strMotivo = (ini[0])["XMotivo"];
+                    _codStatus = ini[0]["CStat"];
+                    _strMotivo = ini[0]["XMotivo"];
 
                     MessageBox.Show("Erro no Cancelamento ! \n" + _codStatus + " - " + _strMotivo, "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return null;
                 }
 
-                protocolo = (ini[0])["nProt"];
-                string _xml_evento = (ini[0])["XML"];
-                string _xml_origem = xml_origem;
+                protocolo = ini[0]["nProt"];
+                string _xml_evento = ini[0]["XML"];
 
                 vDadoNFeRetornoMetodo = new DadoNFeRetorno();
                 vDadoNFeRetornoMetodo.recibo = _strMotivo;
@@ -373,7 +365,7 @@ namespace ACBrConfig
                 if (modelo == "65")
                 {
                     CarregaLibsImpressao.ACBrNFe_imp.LimparLista();
-                    CarregaLibsImpressao.ACBrNFe_imp.ImprimirEvento(_xml_origem, _xml_evento);
+                    CarregaLibsImpressao.ACBrNFe_imp.ImprimirEvento(xml_origem, _xml_evento);
                 }
 
                 XMLAutorizado = _xml_evento;
@@ -398,7 +390,7 @@ namespace ACBrConfig
 
             try
             {
-                string cFeIni = ToCFeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, rmNfSaidaDAO).ToString();
+                string cFeIni = ToCFeIni(IdNotaFiscal, CPFCNPJ, NomeCliente, info_complementar, rmNfSaidaDAO);
 
                 ACBrLib.Sat.EnvioResposta respostaSat = SAT.CriarEnviarCFe(cFeIni);
 
@@ -408,12 +400,12 @@ namespace ACBrConfig
 
                 if (respostaSat.CodigoDeRetorno != 6000)
                 {
-                    MessageBox.Show("Erro na emissão do SAT ! \n" + RetornaMensagemSATPorCodigo(Convert.ToInt32((ini["ENVIO"])["CodigoDeRetorno"])), "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Erro na emissão do SAT ! \n" + RetornaMensagemSATPorCodigo(Convert.ToInt32(ini["ENVIO"]["CodigoDeRetorno"])), "Atenção!", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return retorno;
                 }
                 else
                 {
-                    string end = ((ACBrLib.Sat.SatRespostaBase)(respostaSat)).Arquivo;
+                    string end = respostaSat.Arquivo;
                     string chave = UTEIS.UteisForms.RetornaNomeArquivoPathInteiro(end).Replace(".xml", "").Replace("AD", "");
 
                     XMLAutorizado = UTEIS.UteisForms.LerArquivoTXT(end);

@@ -608,7 +608,7 @@ namespace ACBrConfig
                                 {
 
                                     UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe:  antes ITEM[]");
-                                    string xml = item["XML"].ToString();//XML
+                                    string xml = item["XML"];//XML
                                     string chaveNFe = "";
                                     if (item["arquivo"].Length == 55)
                                     {
@@ -654,10 +654,10 @@ namespace ACBrConfig
                         {
                             string NSU = UltNSU.ToString().PadLeft(15, '0');
                             AtualizarUltimoNSU(NSU);
-                            UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU: " + NSU.ToString().PadLeft(15, '0'));
+                            UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU: " + NSU.PadLeft(15, '0'));
                             if (_origem != "buscarxml")
                                 MessageBox.Show(Status + "-" + Resposta, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: consumuo indevido1: " + NSU.ToString().PadLeft(15, '0'));
+                            UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: consumuo indevido1: " + NSU.PadLeft(15, '0'));
                             return null;
                         }
 
@@ -680,8 +680,8 @@ namespace ACBrConfig
                     {
                         string NSU = UltNSU.ToString().PadLeft(15, '0');
                         AtualizarUltimoNSU(NSU);
-                        UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU: " + NSU.ToString().PadLeft(15, '0'));
-                        UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: consumuo indevido2: " + NSU.ToString().PadLeft(15, '0'));
+                        UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: AtualizarUltimoNSU: " + NSU.PadLeft(15, '0'));
+                        UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe: consumuo indevido2: " + NSU.PadLeft(15, '0'));
                         if (_origem != "buscarxml")
                             MessageBox.Show(Status + "-" + Resposta, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return null;
@@ -707,7 +707,7 @@ namespace ACBrConfig
                             else
                             {
                                 UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe:  antes ITEM[]");
-                                string xml = item["XML"].ToString();//XML
+                                string xml = item["XML"];//XML
 
                                 string chaveNFe = "";
                                 if (item["arquivo"].Length == 55)
@@ -786,7 +786,7 @@ namespace ACBrConfig
                         else
                         {
                             UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe:  antes ITEM[]");
-                            string xml = item["XML"].ToString();//XML
+                            string xml = item["XML"];//XML
                             string chaveNFe = item["arquivo"].Replace("-nfe.xml", "");
                             UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe:  DEPOIS - chaveNFe: " + chaveNFe);
                             if (chaveNFe.Length == 44 && xml != "")//é necessária uma chave com 44 caracteres
@@ -834,7 +834,7 @@ namespace ACBrConfig
                 if (Status == "138")
                 {
                     UteisForms.ArquivoLog(UteisNFeAcbr.ArquivoLogManifest, "DistribuicaoDFe:  CStat == 138");
-                    string xml = retIni[1]["XML"].ToString();//XML
+                    string xml = retIni[1]["XML"];//XML
 
                     string chaveNFe = "";
                     if (retIni[1]["arquivo"].Length == 55)
@@ -881,22 +881,19 @@ namespace ACBrConfig
                 string dhEvento = UteisForms.formataData(UteisForms.DataServidor().ToString()) + " " + UteisForms.HoraServidor().ToString().Substring(0, 8);
                 ACBrIniFile inEvento = new ACBrIniFile();
 
-                inEvento[$"EVENTO001"]["cOrgao"] = "91";
-                inEvento[$"EVENTO001"]["CNPJ"] = UteisEmpresa.Cnpj;
-                inEvento[$"EVENTO001"]["chNFe"] = Chave;
-                inEvento[$"EVENTO001"]["dhEvento"] = dhEvento;
-                inEvento[$"EVENTO001"]["tpEvento"] = TpEvento.ToString();
-                inEvento[$"EVENTO001"]["nSeqEvento"] = "1";
-                inEvento[$"EVENTO001"]["versaoEvento"] = "1.00";
+                inEvento["EVENTO001"]["cOrgao"] = "91";
+                inEvento["EVENTO001"]["CNPJ"] = UteisEmpresa.Cnpj;
+                inEvento["EVENTO001"]["chNFe"] = Chave;
+                inEvento["EVENTO001"]["dhEvento"] = dhEvento;
+                inEvento["EVENTO001"]["tpEvento"] = TpEvento.ToString();
+                inEvento["EVENTO001"]["nSeqEvento"] = "1";
+                inEvento["EVENTO001"]["versaoEvento"] = "1.00";
                 if (TpEvento == 210240)
-                    inEvento[$"EVENTO001"]["xJust"] = xJust;
+                    inEvento["EVENTO001"]["xJust"] = xJust;
 
                 ACBrNFe.CarregarEventoINI(inEvento.ToString());
 
-                var retornoEvento = new RetornoEventArgs();
-                RetornoEventArgs EnviarEvento = new RetornoEventArgs { Sucesso = false, Retorno = ACBrNFe.EnviarEvento(1) };
-
-                ACBrIniFile retorno = ACBrIniFile.Parse(EnviarEvento.Retorno, null);
+                ACBrIniFile retorno = ACBrIniFile.Parse(ACBrNFe.EnviarEvento(1), null);
                 String cStat = "135";
                 if (retorno[1]["CStat"] != "135")
                 {
@@ -947,7 +944,7 @@ namespace ACBrConfig
 
         private static bool VerficaRetorno()
         {
-            TimeSpan newTime, endTime;
+            TimeSpan newTime;
             TimeSpan diffTime;
             newTime = UteisForms.HoraServidor();
             diffTime = UteisForms.HoraServidor() - newTime;

@@ -701,9 +701,9 @@ namespace ACBrConfig
 							if (registro == 1)
 							{
 								// Mostra Msg erro ao gerar Remessa
-								if (linha.ToString().Substring(0, 2) != "OK")
+								if (linha.Substring(0, 2) != "OK")
 								{
-									MessageBox.Show(linha.ToString(), "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+									MessageBox.Show(linha, "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 									arquivo.Close();
 									return false;
 								}
@@ -1089,54 +1089,54 @@ namespace ACBrConfig
 						Int32 registro = 1;
 						while ((linha = leitor.ReadLine()) != null)
 						{
-							if (linha.ToString() != "")
+							if (linha != "")
 							{
-								if (linha.ToString().Substring(0, 1) == "[")
+								if (linha.Substring(0, 1) == "[")
 								{
-									secao = linha.ToString();
+									secao = linha;
 								}
 								if (secao == "[Titulo" + registro.ToString() + "]")
 								{
-									Int32 tamanhoLinha = linha.ToString().Length;
-									if (tamanhoLinha >= 12 && linha.ToString().Substring(0, 12) == "Sacado.Nome=")
+									Int32 tamanhoLinha = linha.Length;
+									if (tamanhoLinha >= 12 && linha.Substring(0, 12) == "Sacado.Nome=")
 									{
-										nome = linha.ToString().Substring(12, linha.ToString().Length - 12);
+										nome = linha.Substring(12, linha.Length - 12);
 									}
-									if (tamanhoLinha >= 15 && linha.ToString().Substring(0, 15) == "Sacado.CNPJCPF=")
+									if (tamanhoLinha >= 15 && linha.Substring(0, 15) == "Sacado.CNPJCPF=")
 									{
-										cpfCnpj = linha.ToString().Substring(15, linha.ToString().Length - 15);
+										cpfCnpj = linha.Substring(15, linha.Length - 15);
 									}
-									if (tamanhoLinha >= 12 && linha.ToString().Substring(0, 12) == "NossoNumero=")
+									if (tamanhoLinha >= 12 && linha.Substring(0, 12) == "NossoNumero=")
 									{
-										nossoNumero = linha.ToString().Substring(12, linha.ToString().Length - 12);
+										nossoNumero = linha.Substring(12, linha.Length - 12);
 									}
-									if (tamanhoLinha >= 15 && linha.ToString().Substring(0, 15) == "ValorDocumento=")
+									if (tamanhoLinha >= 15 && linha.Substring(0, 15) == "ValorDocumento=")
 									{
-										valorDocumento = linha.ToString().Substring(15, linha.ToString().Length - 15);
+										valorDocumento = linha.Substring(15, linha.Length - 15);
 									}
-									if (tamanhoLinha >= 12 && linha.ToString().Substring(0, 12) == "DataCredito=")
+									if (tamanhoLinha >= 12 && linha.Substring(0, 12) == "DataCredito=")
 									{
-										dataPagamento = linha.ToString().Substring(12, linha.ToString().Length - 12);
+										dataPagamento = linha.Substring(12, linha.Length - 12);
 									}
-									if (tamanhoLinha >= 14 && linha.ToString().Substring(0, 14) == "ValorRecebido=")
+									if (tamanhoLinha >= 14 && linha.Substring(0, 14) == "ValorRecebido=")
 									{
-										valorRecebido = linha.ToString().Substring(14, linha.ToString().Length - 14);
+										valorRecebido = linha.Substring(14, linha.Length - 14);
 									}
-									if (tamanhoLinha >= 14 && linha.ToString().Substring(0, 14) == "ValorDesconto=")
+									if (tamanhoLinha >= 14 && linha.Substring(0, 14) == "ValorDesconto=")
 									{
-										valorDesconto = linha.ToString().Substring(14, linha.ToString().Length - 14);
+										valorDesconto = linha.Substring(14, linha.Length - 14);
 									}
-									if (tamanhoLinha >= 15 && linha.ToString().Substring(0, 15) == "ValorMoraJuros=")
+									if (tamanhoLinha >= 15 && linha.Substring(0, 15) == "ValorMoraJuros=")
 									{
-										valorJuros = linha.ToString().Substring(15, linha.ToString().Length - 15);
+										valorJuros = linha.Substring(15, linha.Length - 15);
 									}
-									if (tamanhoLinha >= 16 && linha.ToString().Substring(0, 16) == "NumeroDocumento=")
+									if (tamanhoLinha >= 16 && linha.Substring(0, 16) == "NumeroDocumento=")
 									{
-										numeroDocumento = linha.ToString().Substring(16, linha.ToString().Length - 16);
+										numeroDocumento = linha.Substring(16, linha.Length - 16);
 									}
-									if (tamanhoLinha >= 24 && linha.ToString().Substring(0, 24) == "DescricaoTipoOcorrencia=")
+									if (tamanhoLinha >= 24 && linha.Substring(0, 24) == "DescricaoTipoOcorrencia=")
 									{
-										mensagem = linha.ToString().Substring(24, linha.ToString().Length - 24);
+										mensagem = linha.Substring(24, linha.Length - 24);
 									}
 									//apenas titulos baixados
 									if (mensagem != "" && mensagem.Substring(0, 2) != "03")
@@ -1177,9 +1177,9 @@ namespace ACBrConfig
 										rmBaixaTituloAutomatico.IdBoleto = registro - 1;
 										rmBaixaTituloAutomatico.sacadoNome = nome;
 										rmBaixaTituloAutomatico.sacadoCNPJCPF = cpfCnpj;
-										rmBaixaTituloAutomatico.NossoNumero = idTitulo.ToString();
+										rmBaixaTituloAutomatico.NossoNumero = idTitulo;
 										rmBaixaTituloAutomatico.NumeroDocumento = numeroDocumento;
-										if (dataPagamento.ToString() == "30/12/1899")
+										if (dataPagamento == "30/12/1899")
 											dataPagamento = ""; /// so compativeis caso de nao pagamento
 										rmBaixaTituloAutomatico.DataVencimento = dataDoVencimento;
 										rmBaixaTituloAutomatico.DataCredito = dataPagamento;
@@ -1193,9 +1193,9 @@ namespace ACBrConfig
 										mensagem = "";
 									}
 									//apenas nao baixados
-									if (tamanhoLinha >= 14 && linha.ToString().Substring(0, 14) == "MotivoRejeicao")
+									if (tamanhoLinha >= 14 && linha.Substring(0, 14) == "MotivoRejeicao")
 									{
-										motivoRejeicao = linha.ToString().Substring(17, linha.ToString().Length - 17);
+										motivoRejeicao = linha.Substring(17, linha.Length - 17);
 									}
 									if (motivoRejeicao != "")
 									{
@@ -1221,9 +1221,9 @@ namespace ACBrConfig
 										rmBaixaTituloAutomatico.IdBoleto = registro - 1;
 										rmBaixaTituloAutomatico.sacadoNome = nome;
 										rmBaixaTituloAutomatico.sacadoCNPJCPF = cpfCnpj;
-										rmBaixaTituloAutomatico.NossoNumero = idTitulo.ToString();
+										rmBaixaTituloAutomatico.NossoNumero = idTitulo;
 										rmBaixaTituloAutomatico.NumeroDocumento = numeroDocumento;
-										if (dataPagamento.ToString() == "30/12/1899")
+										if (dataPagamento == "30/12/1899")
 											dataPagamento = ""; /// so compativeis caso de nao pagamento
 										rmBaixaTituloAutomatico.DataVencimento = dataDoVencimento;
 										rmBaixaTituloAutomatico.DataCredito = dataPagamento;
